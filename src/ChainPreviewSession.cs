@@ -31,6 +31,7 @@ internal sealed class ChainPreviewSession
         if (session.Root == null) return null;
         session.Root.name = "UP_ChainPreview";
         // (the Chain preview is locally-owned via PreviewRegistry's PhotonViewIsMinePatch)
+        PreviewRegistry.RegisterRoot(session.Root);
         session.Vine = session.Root.GetComponentInChildren<JungleVine>(true);
         if (session.Vine == null)
         {
