@@ -108,7 +108,8 @@ public static partial class GameWorld
 
         GameObject basketball = NewItem("Basketball", PrimitiveType.Sphere, new Vector3(0.24f, 0.24f, 0.24f), new Color(0.95f, 0.45f, 0.1f));
         basketball.AddComponent<Basketball>();
-        PhysicsMaterial bouncy = new PhysicsMaterial("Basketball");
+        PhysicsMaterial bouncy = new PhysicsMaterial();
+        bouncy.name = "Basketball";
         bouncy.bounciness = 0.8f;
         bouncy.bounceCombine = PhysicsMaterialCombine.Maximum;
         foreach (Collider c in basketball.GetComponentsInChildren<Collider>(true)) c.sharedMaterial = bouncy;
@@ -229,7 +230,7 @@ public static partial class GameWorld
                 uv[f * 4 + k] = new Vector2(k == 2 || k == 3 ? 1f : 0f, k == 1 || k == 2 ? 1f : 0f);
             }
             int b = f * 4;
-            int[] quad = { b, b + 1, b + 2, b, b + 2, b + 3 };
+            int[] quad = { b, b + 2, b + 1, b, b + 3, b + 2 };
             for (int k = 0; k < 6; k++) triangles[f * 6 + k] = quad[k];
         }
         _cubeMesh = new Mesh();

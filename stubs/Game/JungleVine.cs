@@ -10,6 +10,8 @@ public class VineShooter : MonoBehaviour
     public float maxLength = 30f;
 }
 
+// The vine is a networked object: it keeps its PhotonView with it.
+[RequireComponent(typeof(PhotonView))]
 public class JungleVine : MonoBehaviour
 {
     private const float PieceLength = 0.5f;
@@ -21,8 +23,8 @@ public class JungleVine : MonoBehaviour
     public float maxDown = 3f;
     public float minDown = 0.5f;
 
-    // HOST: material the built pieces copy.
-    [SerializeField] internal Material pieceMaterial;
+    // HOST: one piece of vine, 1 m long along its local z, with a renderer and a collider.
+    [SerializeField] internal GameObject piecePrefab;
 
     [System.NonSerialized] private readonly List<GameObject> _pieces = new List<GameObject>();
     [System.NonSerialized] private Material _builtMaterial;
@@ -50,7 +52,11 @@ public class JungleVine : MonoBehaviour
             if (_pieces[i] != null) DestroyImmediate(_pieces[i]);
         _pieces.Clear();
 
-        if (_builtMaterial == null && pieceMaterial != null) _builtMaterial = new Material(pieceMaterial);
+        if (piecePrefab == null) return;
+        // The pieces of one vine share a material of their own, copied from the piece prefab's.
+        Renderer template = piecePrefab.GetComponentInChildren<Renderer>(true);
+        if (_builtMaterial == null && template != null && template.sharedMaterial != null)
+            _builtMaterial = new Material(template.sharedMaterial);
 
         // Quadratic curve through mid at its halfway point.
         Vector3 control = mid * 2f - (from + to) * 0.5f;
@@ -63,17 +69,22 @@ public class JungleVine : MonoBehaviour
             float u = 1f - t;
             Vector3 point = from * (u * u) + control * (2f * u * t) + to * (t * t);
             Vector3 span = point - previous;
-            GameObject piece = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            GameObject piece = Instantiate(piecePrefab, transform);
             piece.name = "VinePiece" + i;
-            piece.layer = gameObject.layer;
-            piece.transform.SetParent(transform, false);
+            SetLayer(piece.transform, gameObject.layer);
             Quaternion rotation = span.sqrMagnitude > 1e-8f ? Quaternion.LookRotation(span) : Quaternion.identity;
             piece.transform.SetPositionAndRotation((previous + point) * 0.5f, rotation);
             piece.transform.localScale = new Vector3(PieceThickness, PieceThickness, Mathf.Max(0.01f, span.magnitude));
-            Renderer renderer = piece.GetComponent<Renderer>();
-            if (renderer != null && _builtMaterial != null) renderer.sharedMaterial = _builtMaterial;
+            if (_builtMaterial != null)
+                foreach (Renderer r in piece.GetComponentsInChildren<Renderer>(true)) r.sharedMaterial = _builtMaterial;
             _pieces.Add(piece);
             previous = point;
         }
+    }
+
+    private static void SetLayer(Transform t, int layer)
+    {
+        t.gameObject.layer = layer;
+        for (int i = 0; i < t.childCount; i++) SetLayer(t.GetChild(i), layer);
     }
 }
