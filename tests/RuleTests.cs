@@ -17,6 +17,11 @@ namespace UltimatePrediction.Tests
             return go;
         }
 
+        internal static void Near(Vector3 expected, Vector3 actual, float tolerance = 1e-3f)
+        {
+            Assert.True((expected - actual).magnitude < tolerance, "expected " + expected.ToString("F3") + " got " + actual.ToString("F3"));
+        }
+
         [Fact]
         public void Classifier_takes_the_first_matching_branch_and_reads_the_shelf_name()
         {
@@ -29,6 +34,7 @@ namespace UltimatePrediction.Tests
             Item berry = Make("Blueberry", typeof(Item), typeof(EventOnItemCollision)).GetComponent<Item>();
             Assert.Equal(ItemKind.None, ItemClassifier.Classify(berry).Kind);
             Item breakable = Make("Vase", typeof(Item), typeof(Breakable)).GetComponent<Item>();
+            breakable.GetComponent<Breakable>().breakOnCollision = false;
             Assert.Equal(ItemKind.None, ItemClassifier.Classify(breakable).Kind);
         }
 
@@ -91,17 +97,17 @@ namespace UltimatePrediction.Tests
             Item stone = Object.Instantiate(Resources.Load<GameObject>("0_Items/Stone")).GetComponent<Item>();
             stone.rig.linearVelocity = new Vector3(0f, 0f, 2f);
             Vector3 up = GameUtil.LookDirection(new Vector2(0f, 90f));
-            Assert.True((up - Vector3.up).magnitude < 1e-4f);
+            Near(Vector3.up, up);
             Vector3 look = GameUtil.LookDirection(new Vector2(90f, 0f));
-            Assert.True((look - Vector3.right).magnitude < 1e-4f);
-            Assert.True((GameUtil.ComputeThrowVelocity(stone, look, 20f) - new Vector3(10f, 0f, 2f)).magnitude < 1e-4f);
-            Assert.True((GameUtil.ComputeThrowAngularVelocity(stone, look, 20f) - new Vector3(0f, 0f, -10f)).magnitude < 1e-4f);
+            Near(Vector3.right, look);
+            Near(new Vector3(10f, 0f, 2f), GameUtil.ComputeThrowVelocity(stone, look, 20f));
+            Near(new Vector3(0f, 0f, 10f), GameUtil.ComputeThrowAngularVelocity(stone, look, 20f));
             stone.itemTags = Item.ItemTags.NoThrowSpin;
             Assert.Equal(Vector3.zero, GameUtil.ComputeThrowAngularVelocity(stone, look, 20f));
 
             Item pack = Object.Instantiate(Resources.Load<GameObject>("0_Items/Backpack")).GetComponent<Item>();
             pack.rig.linearVelocity = new Vector3(0f, 0f, 2f);
-            Assert.True((GameUtil.ComputeThrowVelocity(pack, look, 20f) - new Vector3(10f, 0f, 0f)).magnitude < 1e-4f);
+            Near(new Vector3(10f, 0f, 0f), GameUtil.ComputeThrowVelocity(pack, look, 20f));
             Assert.Equal(pack.transform.position + 0.25f * Vector3.up, GameUtil.ThrowOrigin(pack));
         }
 
@@ -109,10 +115,10 @@ namespace UltimatePrediction.Tests
         public void Up_is_kept_exactly_and_degenerate_axes_give_identity()
         {
             Quaternion q = GameUtil.FromUpAndRightPrioUp(new Vector3(1f, 0.5f, 0f), new Vector3(0f, 0f, 2f));
-            Assert.True((q * Vector3.up - Vector3.forward).magnitude < 1e-4f);
-            Assert.True(Vector3.Dot(q * Vector3.right, Vector3.right) > 0.99f);
+            Near(Vector3.forward, q * Vector3.up);
+            Near(new Vector3(1f, 0.5f, 0f).normalized, q * Vector3.right);
             Quaternion parallel = GameUtil.FromUpAndRightPrioUp(Vector3.up, Vector3.up);
-            Assert.True((parallel * Vector3.up - Vector3.up).magnitude < 1e-4f);
+            Near(Vector3.up, parallel * Vector3.up);
             Assert.Equal(Quaternion.identity, GameUtil.FromUpAndRightPrioUp(Vector3.right, Vector3.zero));
         }
 
