@@ -107,7 +107,7 @@ internal static class Program
             for (int i = 0; i < t.childCount; i++)
             {
                 Transform c = t.GetChild(i);
-                if (c.gameObject.activeSelf) Console.WriteLine("preview " + c.name + " at " + c.position.ToString("F2"));
+                if (c.gameObject.activeSelf) Console.WriteLine("preview " + c.name + " at " + c.position.ToString("F2") + " (" + c.childCount + " parts)");
             }
             foreach (LineRenderer lr in t.GetComponentsInChildren<LineRenderer>())
             {

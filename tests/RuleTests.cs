@@ -190,18 +190,26 @@ namespace UltimatePrediction.Tests
         }
 
         [Fact]
-        public void Observer_window_anchors_bottom_right_and_clamps_into_the_screen()
+        public void Observer_window_scales_with_the_screen_and_clamps_into_it()
         {
             Host.Start();
-            Host.Hold("Dynamite", 0f, 25f);
-            Host.Charge(0.7f);
-            Host.Frames(3);
-            Rect window = ObserverWindow();
-            Assert.Equal(new Rect(1920f - 360f - 175f, 1080f - 202.5f - 177.5f, 360f, 202.5f), window);
-            Cfg.ObserverX.Value = 5000f;
-            Cfg.ObserverY.Value = 10f;
-            Host.Frames(1);
-            Assert.Equal(new Rect(1920f - 360f - 8f, 10f, 360f, 202.5f), ObserverWindow());
+            Screen.SetResolution(1280, 1024, false);
+            try
+            {
+                Host.Hold("Dynamite", 0f, 15f);
+                Host.Charge(0.5f);
+                Host.Frames(2);
+                // 16:9 of 1280 is 720 high, so the window scales by 720 / 1080.
+                float scale = 720f / 1080f, width = 360f * scale, height = width * 9f / 16f;
+                Rect window = ObserverWindow();
+                Assert.Equal(1280f - width - 175f * scale, window.x, 2);
+                Assert.Equal(1024f - height - 177.5f * scale, window.y, 2);
+                Cfg.ObserverX.Value = 5000f;
+                Cfg.ObserverY.Value = 10f;
+                Host.Frames(1);
+                Assert.Equal(new Vector2(1280f - width - 8f, 10f), ObserverWindow().position);
+            }
+            finally { Screen.SetResolution(1920, 1080, false); }
         }
 
         internal static Rect ObserverWindow()

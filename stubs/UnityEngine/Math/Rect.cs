@@ -67,6 +67,10 @@ namespace UnityEngine
 
         public override bool Equals(object other) { return other is Rect r && Equals(r); }
 
+        public static bool operator ==(Rect lhs, Rect rhs) { return lhs.Equals(rhs); }
+
+        public static bool operator !=(Rect lhs, Rect rhs) { return !lhs.Equals(rhs); }
+
         public override int GetHashCode()
         {
             return m_XMin.GetHashCode() ^ (m_Width.GetHashCode() << 2) ^ (m_YMin.GetHashCode() >> 2) ^ (m_Height.GetHashCode() >> 1);

@@ -241,22 +241,26 @@ namespace UnityEngine
             if (d > 1e-9)
             {
                 n = (pa - pb) * (1.0 / d);
-                pointOnB = ContactPoint(A, B, n) + n * B.r;
+                pointOnB = ContactPoint(A, B, n, pb) + n * B.r;
                 return d - A.r - B.r;
             }
             double depth = Penetration(A, B, out n);
-            pointOnB = ContactPoint(A, B, n) + n * B.r;
+            pointOnB = ContactPoint(A, B, n, null) + n * B.r;
             return -depth;
         }
 
         // A point of B's core in the contact region: alternating projections between the
         // features of A and B that face each other along n, started at the centroid of the
         // smaller one, so face-to-face contacts report a central point rather than a corner.
-        private static D3 ContactPoint(in Shape A, in Shape B, D3 n)
+        // When the projections have not met (e.g. nearly parallel crossing edges), the exact
+        // closest point from GJK is used if there is one.
+        private static D3 ContactPoint(in Shape A, in Shape B, D3 n, D3? closest)
         {
             D3 p = FeatureSize(A, -n) <= FeatureSize(B, n) ? Feature(A, -n, A.Center, false) : Feature(B, n, B.Center, false);
-            for (int i = 0; i < 16; i++) p = Feature(A, -n, Feature(B, n, p, true), true);
-            return Feature(B, n, p, true);
+            for (int i = 0; i < 32; i++) p = Feature(A, -n, Feature(B, n, p, true), true);
+            D3 q = Feature(B, n, p, true), off = Feature(A, -n, q, true) - q;
+            if (closest.HasValue && (off - n * D3.Dot(off, n)).Len > 1e-6) return closest.Value;
+            return q;
         }
 
         private static double FeatureSize(in Shape S, D3 u)
@@ -470,6 +474,7 @@ namespace UnityEngine
             }
             // Conservative advancement: the separating plane at the closest points cannot be
             // crossed before gap / closing speed, so stepping by that never passes the contact.
+            // It aims a hair short of touching so the closest points stay well defined.
             for (int iter = 0; iter < 100; iter++)
             {
                 Shape Mt = M.Moved(dir * t);
@@ -482,7 +487,7 @@ namespace UnityEngine
                     return t <= maxDist ? 1 : 0;
                 }
                 if (closing <= 1e-12) return 0;
-                t += gap / closing;
+                t += (gap - 5e-7) / closing;
                 if (t > maxDist) return 0;
                 if (iter == 99) { n = nn; point = pt; return 1; }
             }
