@@ -82,6 +82,38 @@ namespace UltimatePrediction.Tests
         }
 
         [Fact]
+        public void Simulation_runs_to_rest_or_stops_where_its_rule_says()
+        {
+            Host.Start();
+            Item stone = Host.Hold("Stone");
+            Host.Frames(1);
+            var sim = new InstantPredictor();
+            Vector3 start = GameUtil.ThrowOrigin(stone), v = new Vector3(0f, 3f, 5f);
+            sim.Simulate(stone, Host.Player, start, Quaternion.identity, v, Vector3.zero);
+            Assert.True(sim.Rested);
+            Assert.InRange(sim.RestPoint.y, 0.1f, 0.2f);
+            Assert.Equal(0f, sim.FirstImpact.Point.y, 2);
+
+            sim.Simulate(stone, Host.Player, start, Quaternion.identity, v, Vector3.zero, new StopRule { Mode = SimMode.FirstAnyImpact, MinSpeed = 50f });
+            Assert.True(sim.Rested);
+            sim.Simulate(stone, Host.Player, start, Quaternion.identity, v, Vector3.zero, new StopRule { Mode = SimMode.FirstAnyImpact, MinSpeed = 1f });
+            Assert.False(sim.Rested);
+            Assert.Equal(sim.FirstImpact.Point, sim.RestPoint);
+
+            // A teammate in the way is an impact, but only the terrain plants.
+            GameWorld.SetTeammate(true);
+            sim.Simulate(stone, Host.Player, start, Quaternion.identity, new Vector3(0f, 0f, 6f), Vector3.zero, new StopRule { Mode = SimMode.FirstTerrainImpact });
+            Assert.Equal(LayerMask.NameToLayer("Character"), sim.FirstImpact.Layer);
+            Assert.True(GameUtil.IsTerrainLayer(sim.Impacts.Last().Layer));
+            Assert.Equal(sim.Impacts.Last().Point, sim.RestPoint);
+
+            sim.Simulate(stone, Host.Player, start, Quaternion.identity, new Vector3(0f, 8f, 2f), Vector3.zero, new StopRule { Mode = SimMode.FirstVelocityBreak, MinTime = 0.2f, BreakVy = -3f, HasBreakVy = true });
+            Assert.True(sim.RestPoint.y > 1f);
+            Assert.True(sim.Velocities.Last().y < -3f);
+            Assert.False(sim.HasImpact);
+        }
+
+        [Fact]
         public void Material_combine_takes_the_higher_priority_mode()
         {
             Assert.Equal(0.8f, InstantPredictor.CombineValue(0.2f, PhysicsMaterialCombine.Average, 0.8f, PhysicsMaterialCombine.Maximum), 4);
