@@ -9,10 +9,10 @@ namespace UnityEngine
         public Vector3 center { get { return m_Center; } set { m_Center = value; } }
         public Vector3 size { get { return m_Size; } set { m_Size = value; } }
 
-        internal override bool TryGetShape(Vector3 position, Quaternion rotation, out Shape shape)
+        internal override bool TryGetShape(Vector3 position, Quaternion rotation, out PhysicsShape shape)
         {
             Vector3 s = transform.lossyScale;
-            shape = Shape.Box(PointAt(position, rotation, m_Center, s), rotation, Scaled(m_Size, s) * 0.5);
+            shape = PhysicsShape.Box(PointAt(position, rotation, m_Center, s), rotation, Scaled(m_Size, s) * 0.5);
             return true;
         }
     }

@@ -16,7 +16,7 @@ namespace UnityEngine
         // Axis of the capsule in local space: 0 = X, 1 = Y, 2 = Z.
         public int direction { get { return m_Direction; } set { m_Direction = value; } }
 
-        internal override bool TryGetShape(Vector3 position, Quaternion rotation, out Shape shape)
+        internal override bool TryGetShape(Vector3 position, Quaternion rotation, out PhysicsShape shape)
         {
             Vector3 s = transform.lossyScale;
             double sx = Math.Abs(s.x), sy = Math.Abs(s.y), sz = Math.Abs(s.z);
@@ -25,10 +25,10 @@ namespace UnityEngine
             double side = m_Direction == 0 ? Math.Max(sy, sz) : m_Direction == 2 ? Math.Max(sx, sy) : Math.Max(sx, sz);
             double r = Math.Abs(m_Radius) * side;
             double half = Math.Max(0, Math.Abs(m_Height) * along * 0.5 - r);
-            D3 axis = m_Direction == 0 ? D3.Rotate(rotation, 1, 0, 0) : m_Direction == 2 ? D3.Rotate(rotation, 0, 0, 1) : D3.Rotate(rotation, 0, 1, 0);
-            axis = axis.Unit(new D3(0, 1, 0));
-            D3 c = PointAt(position, rotation, m_Center, s);
-            shape = Shape.Segment(c - axis * half, c + axis * half, r);
+            Vec3d axis = m_Direction == 0 ? Vec3d.Rotate(rotation, 1, 0, 0) : m_Direction == 2 ? Vec3d.Rotate(rotation, 0, 0, 1) : Vec3d.Rotate(rotation, 0, 1, 0);
+            axis = axis.Unit(new Vec3d(0, 1, 0));
+            Vec3d c = PointAt(position, rotation, m_Center, s);
+            shape = PhysicsShape.Segment(c - axis * half, c + axis * half, r);
             return true;
         }
     }

@@ -26,40 +26,40 @@ namespace UnityEngine
         {
             get
             {
-                if (!m_Enabled || gameObject == null || !gameObject.activeInHierarchy || !TryGetShape(out Shape s)) return default(Bounds);
-                s.Aabb(out D3 min, out D3 max);
+                if (!m_Enabled || gameObject == null || !gameObject.activeInHierarchy || !TryGetShape(out PhysicsShape s)) return default(Bounds);
+                s.Aabb(out Vec3d min, out Vec3d max);
                 return new Bounds(((min + max) * 0.5).ToVector3(), (max - min).ToVector3());
             }
         }
 
         public Vector3 ClosestPoint(Vector3 position)
         {
-            if (!TryGetShape(out Shape s)) return position;
-            return Geometry.ClosestPoint(s, new D3(position)).ToVector3();
+            if (!TryGetShape(out PhysicsShape s)) return position;
+            return PhysicsGeometry.ClosestPoint(s, new Vec3d(position)).ToVector3();
         }
 
-        internal bool TryGetShape(out Shape shape)
+        internal bool TryGetShape(out PhysicsShape shape)
         {
             Transform t = transform;
             return TryGetShape(t.position, t.rotation, out shape);
         }
 
         // World shape for the given pose of this collider's transform (scale from lossyScale).
-        internal virtual bool TryGetShape(Vector3 position, Quaternion rotation, out Shape shape)
+        internal virtual bool TryGetShape(Vector3 position, Quaternion rotation, out PhysicsShape shape)
         {
-            shape = default(Shape);
+            shape = default(PhysicsShape);
             return false;
         }
 
-        internal static D3 Scaled(Vector3 v, Vector3 scale)
+        internal static Vec3d Scaled(Vector3 v, Vector3 scale)
         {
-            return new D3((double)v.x * scale.x, (double)v.y * scale.y, (double)v.z * scale.z);
+            return new Vec3d((double)v.x * scale.x, (double)v.y * scale.y, (double)v.z * scale.z);
         }
 
-        internal static D3 PointAt(Vector3 position, Quaternion rotation, Vector3 localCenter, Vector3 scale)
+        internal static Vec3d PointAt(Vector3 position, Quaternion rotation, Vector3 localCenter, Vector3 scale)
         {
-            D3 off = Scaled(localCenter, scale);
-            return new D3(position) + D3.Rotate(rotation, off.x, off.y, off.z);
+            Vec3d off = Scaled(localCenter, scale);
+            return new Vec3d(position) + Vec3d.Rotate(rotation, off.x, off.y, off.z);
         }
 
         internal override void OnAttached()

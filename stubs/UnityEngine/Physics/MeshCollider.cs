@@ -10,13 +10,13 @@ namespace UnityEngine
         public Mesh sharedMesh { get { return m_Mesh; } set { m_Mesh = value; } }
         public bool convex { get { return m_Convex; } set { m_Convex = value; } }
 
-        internal override bool TryGetShape(Vector3 position, Quaternion rotation, out Shape shape)
+        internal override bool TryGetShape(Vector3 position, Quaternion rotation, out PhysicsShape shape)
         {
-            shape = default(Shape);
+            shape = default(PhysicsShape);
             if (m_Mesh == null) return false;
             Bounds b = m_Mesh.bounds;
             Vector3 s = transform.lossyScale;
-            shape = Shape.Box(PointAt(position, rotation, b.center, s), rotation, Scaled(b.extents, s));
+            shape = PhysicsShape.Box(PointAt(position, rotation, b.center, s), rotation, Scaled(b.extents, s));
             return true;
         }
     }

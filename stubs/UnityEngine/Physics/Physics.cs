@@ -85,18 +85,17 @@ namespace UnityEngine
         public static void SyncTransforms() { }
 
         // Enabled collider of an active object that the mask and trigger rule let a query see.
-        private static bool QueryTarget(Collider c, int layerMask, QueryTriggerInteraction qti, out Shape shape)
+        private static bool QueryTarget(Collider c, int layerMask, QueryTriggerInteraction qti, out PhysicsShape shape)
         {
-            shape = default(Shape);
-            if (c == null || !c.enabled || !c.gameObject.activeInHierarchy) return false;
-            if ((layerMask & (1 << c.gameObject.layer)) == 0) return false;
+            shape = default(PhysicsShape);
+            if (c == null || !c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) return false;
             if (c.isTrigger && (qti == QueryTriggerInteraction.Ignore || (qti == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers))) return false;
-            return c.TryGetShape(out shape);
+            return c.gameObject.activeInHierarchy && c.TryGetShape(out shape);
         }
 
         private static bool Usable(Vector3 v) { return !float.IsNaN(v.x) && !float.IsNaN(v.y) && !float.IsNaN(v.z); }
 
-        private static RaycastHit MakeHit(Collider c, D3 point, D3 normal, double distance)
+        private static RaycastHit MakeHit(Collider c, Vec3d point, Vec3d normal, double distance)
         {
             var h = new RaycastHit();
             h.m_Collider = c;
@@ -118,15 +117,15 @@ namespace UnityEngine
         private static void CollectRay(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction qti)
         {
             s_Hits.Clear();
-            D3 d = new D3(direction);
+            Vec3d d = new Vec3d(direction);
             if (d.Sq < 1e-20 || !Usable(origin) || !Usable(direction) || float.IsNaN(maxDistance) || maxDistance < 0) return;
             d = d * (1.0 / d.Len);
-            D3 o = new D3(origin);
+            Vec3d o = new Vec3d(origin);
             for (int i = 0; i < s_Colliders.Count; i++)
             {
                 Collider c = s_Colliders[i];
-                if (!QueryTarget(c, layerMask, qti, out Shape s)) continue;
-                if (!Geometry.RayShape(o, d, s, 0, out double tin, out D3 nin, out double tout, out D3 nout) || tout < 0) continue;
+                if (!QueryTarget(c, layerMask, qti, out PhysicsShape s)) continue;
+                if (!PhysicsGeometry.RayShape(o, d, s, 0, out double tin, out Vec3d nin, out double tout, out Vec3d nout) || tout < 0) continue;
                 if (tin >= 0)
                 {
                     if (tin <= maxDistance) s_Hits.Add(MakeHit(c, o + d * tin, nin, tin));
@@ -162,44 +161,44 @@ namespace UnityEngine
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            D3 o = new D3(origin);
-            return ShapeCast(Shape.Segment(o, o, Math.Abs(radius)), direction, results, maxDistance, layerMask, queryTriggerInteraction);
+            Vec3d o = new Vec3d(origin);
+            return ShapeCast(PhysicsShape.Segment(o, o, Math.Abs(radius)), direction, results, maxDistance, layerMask, queryTriggerInteraction);
         }
 
         public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            return ShapeCast(Shape.Segment(new D3(point1), new D3(point2), Math.Abs(radius)), direction, results, maxDistance, layerMask, queryTriggerInteraction);
+            return ShapeCast(PhysicsShape.Segment(new Vec3d(point1), new Vec3d(point2), Math.Abs(radius)), direction, results, maxDistance, layerMask, queryTriggerInteraction);
         }
 
         public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            return ShapeCast(Shape.Box(new D3(center), orientation, new D3(halfExtents)), direction, results, maxDistance, layerMask, queryTriggerInteraction);
+            return ShapeCast(PhysicsShape.Box(new Vec3d(center), orientation, new Vec3d(halfExtents)), direction, results, maxDistance, layerMask, queryTriggerInteraction);
         }
 
         // A shape already overlapping a collider at the start reports it at distance 0 with a zero
         // point and the normal opposite the sweep, as Unity does.
-        private static int ShapeCast(Shape moving, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction qti)
+        private static int ShapeCast(PhysicsShape moving, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction qti)
         {
             s_Hits.Clear();
-            D3 d = new D3(direction);
+            Vec3d d = new Vec3d(direction);
             if (d.Sq < 1e-20 || !Usable(direction) || float.IsNaN(maxDistance) || maxDistance < 0) return 0;
             d = d * (1.0 / d.Len);
-            moving.Aabb(out D3 min0, out D3 max0);
+            moving.Aabb(out Vec3d min0, out Vec3d max0);
             bool bounded = maxDistance < 1e6f;
-            D3 end = d * (bounded ? maxDistance : 0);
-            D3 smin = D3.Min(min0, min0 + end), smax = D3.Max(max0, max0 + end);
+            Vec3d end = d * (bounded ? maxDistance : 0);
+            Vec3d smin = Vec3d.Min(min0, min0 + end), smax = Vec3d.Max(max0, max0 + end);
             for (int i = 0; i < s_Colliders.Count; i++)
             {
                 Collider c = s_Colliders[i];
-                if (!QueryTarget(c, layerMask, qti, out Shape s)) continue;
+                if (!QueryTarget(c, layerMask, qti, out PhysicsShape s)) continue;
                 if (bounded)
                 {
-                    s.Aabb(out D3 cmin, out D3 cmax);
+                    s.Aabb(out Vec3d cmin, out Vec3d cmax);
                     if (cmin.x > smax.x || cmin.y > smax.y || cmin.z > smax.z || cmax.x < smin.x || cmax.y < smin.y || cmax.z < smin.z) continue;
                 }
-                int r = Geometry.Cast(moving, d, maxDistance, s, out double t, out D3 n, out D3 p);
+                int r = PhysicsGeometry.Cast(moving, d, maxDistance, s, out double t, out Vec3d n, out Vec3d p);
                 if (r == 1) s_Hits.Add(MakeHit(c, p, n, t));
-                else if (r == 2) s_Hits.Add(MakeHit(c, new D3(), -d, 0));
+                else if (r == 2) s_Hits.Add(MakeHit(c, new Vec3d(), -d, 0));
             }
             return Fill(results);
         }
@@ -207,26 +206,26 @@ namespace UnityEngine
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             if (results == null) return 0;
-            D3 p = new D3(position);
-            Shape probe = Shape.Segment(p, p, Math.Abs(radius));
+            Vec3d p = new Vec3d(position);
+            PhysicsShape probe = PhysicsShape.Segment(p, p, Math.Abs(radius));
             int n = 0;
             for (int i = 0; i < s_Colliders.Count && n < results.Length; i++)
             {
                 Collider c = s_Colliders[i];
-                if (!QueryTarget(c, layerMask, queryTriggerInteraction, out Shape s)) continue;
-                if (Geometry.Gap(probe, s, out _, out _) <= 0) results[n++] = c;
+                if (!QueryTarget(c, layerMask, queryTriggerInteraction, out PhysicsShape s)) continue;
+                if (PhysicsGeometry.Gap(probe, s, out _) <= 0) results[n++] = c;
             }
             return n;
         }
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            D3 p = new D3(position);
-            Shape probe = Shape.Segment(p, p, Math.Abs(radius));
+            Vec3d p = new Vec3d(position);
+            PhysicsShape probe = PhysicsShape.Segment(p, p, Math.Abs(radius));
             for (int i = 0; i < s_Colliders.Count; i++)
             {
-                if (!QueryTarget(s_Colliders[i], layerMask, queryTriggerInteraction, out Shape s)) continue;
-                if (Geometry.Gap(probe, s, out _, out _) <= 0) return true;
+                if (!QueryTarget(s_Colliders[i], layerMask, queryTriggerInteraction, out PhysicsShape s)) continue;
+                if (PhysicsGeometry.Gap(probe, s, out _) <= 0) return true;
             }
             return false;
         }
@@ -237,8 +236,8 @@ namespace UnityEngine
             direction = new Vector3(0f, 0f, 0f);
             distance = 0f;
             if (colliderA == null || colliderB == null) return false;
-            if (!colliderA.TryGetShape(positionA, rotationA, out Shape a) || !colliderB.TryGetShape(positionB, rotationB, out Shape b)) return false;
-            double gap = Geometry.Gap(a, b, out D3 n, out _);
+            if (!colliderA.TryGetShape(positionA, rotationA, out PhysicsShape a) || !colliderB.TryGetShape(positionB, rotationB, out PhysicsShape b)) return false;
+            double gap = PhysicsGeometry.Gap(a, b, out Vec3d n);
             if (gap >= 0) return false;
             direction = n.ToVector3();
             distance = (float)-gap;

@@ -19,17 +19,17 @@ namespace UnityEngine
         internal struct Contact
         {
             public Collider self, other;
-            public D3 point, normal;   // point on the other collider, normal from other toward self
+            public Vec3d point, normal;   // point on the other collider, normal from other toward self
             public double gap;
-            public D3 relVel;          // self body velocity minus other velocity
+            public Vec3d relVel;          // self body velocity minus other velocity
         }
 
         private sealed class SimCollider
         {
             public Collider c;
             public Rigidbody body;
-            public Shape s;
-            public D3 min, max;
+            public PhysicsShape s;
+            public Vec3d min, max;
 
             public void Refresh()
             {
@@ -49,7 +49,7 @@ namespace UnityEngine
                 if (c == null || !c.enabled || c.isTrigger || !c.gameObject.activeInHierarchy) continue;
                 Rigidbody rb = c.attachedRigidbody;
                 if (rb != null && !rb.detectCollisions) continue;
-                if (!c.TryGetShape(out Shape s)) continue;
+                if (!c.TryGetShape(out PhysicsShape s)) continue;
                 var sc = new SimCollider { c = c, body = rb, s = s };
                 s.Aabb(out sc.min, out sc.max);
                 world.Add(sc);
@@ -72,8 +72,8 @@ namespace UnityEngine
             double dt = step;
             var own = new List<SimCollider>();
             foreach (SimCollider sc in world) if (ReferenceEquals(sc.body, rb)) own.Add(sc);
-            D3 v = new D3(rb.m_Velocity), w = new D3(rb.m_AngularVelocity);
-            if (rb.useGravity) v = v + new D3(gravity) * dt;
+            Vec3d v = new Vec3d(rb.m_Velocity), w = new Vec3d(rb.m_AngularVelocity);
+            if (rb.useGravity) v = v + new Vec3d(gravity) * dt;
             v = v * Math.Max(0, 1 - rb.linearDamping * dt);
             w = w * Math.Max(0, 1 - rb.angularDamping * dt);
             if (w.Len > rb.maxAngularVelocity) w = w * (Math.Max(0, rb.maxAngularVelocity) / w.Len);
@@ -103,27 +103,27 @@ namespace UnityEngine
             double tau = dt;
             for (int iter = 0; iter < 4 && tau > 1e-9; iter++)
             {
-                D3 motion = v * tau;
+                Vec3d motion = v * tau;
                 double len = motion.Len;
                 if (len < 1e-9) break;
-                D3 dir = motion * (1.0 / len);
+                Vec3d dir = motion * (1.0 / len);
                 double best = double.MaxValue;
-                D3 bn = new D3(), bp = new D3();
+                Vec3d bn = new Vec3d(), bp = new Vec3d();
                 SimCollider bs = null, bo = null;
                 foreach (SimCollider a in own)
                 {
-                    D3 smin = D3.Min(a.min, a.min + motion), smax = D3.Max(a.max, a.max + motion);
+                    Vec3d smin = Vec3d.Min(a.min, a.min + motion), smax = Vec3d.Max(a.max, a.max + motion);
                     foreach (SimCollider b in world)
                     {
                         if (!CanCollide(a, b) || !Overlaps(smin, smax, b.min, b.max, 0)) continue;
-                        if (Geometry.Cast(a.s, dir, len, b.s, out double t, out D3 n, out D3 p) == 1 && t < best)
+                        if (PhysicsGeometry.Cast(a.s, dir, len, b.s, out double t, out Vec3d n, out Vec3d p) == 1 && t < best)
                         {
                             best = t; bn = n; bp = p; bs = a; bo = b;
                         }
                     }
                 }
                 if (bs == null) { Translate(rb, own, motion); break; }
-                double closing = -D3.Dot(dir, bn);
+                double closing = -Vec3d.Dot(dir, bn);
                 double travel = Math.Max(0, Math.Min(len, best - Skin / Math.Max(closing, 1e-3)));
                 Translate(rb, own, dir * travel);
                 tau *= 1 - travel / len;
@@ -147,7 +147,7 @@ namespace UnityEngine
             if (0.5 * (v.Sq + w.Sq) < rb.sleepThreshold)
             {
                 rb.m_StillTime += step;
-                if (rb.m_StillTime >= SleepDelay) { rb.m_Sleeping = true; v = new D3(); w = new D3(); }
+                if (rb.m_StillTime >= SleepDelay) { rb.m_Sleeping = true; v = new Vec3d(); w = new Vec3d(); }
             }
             else rb.m_StillTime = 0f;
             rb.m_Velocity = v.ToVector3();
@@ -173,7 +173,7 @@ namespace UnityEngine
 
         // Pushes the body out of overlaps (at most maxDepenetrationVelocity * dt per push) and,
         // when asked, lists every pair within ContactRange.
-        private static void Separate(Rigidbody rb, List<SimCollider> own, List<SimCollider> world, double dt, ref D3 v, ref D3 w, List<Contact> contacts)
+        private static void Separate(Rigidbody rb, List<SimCollider> own, List<SimCollider> world, double dt, ref Vec3d v, ref Vec3d w, List<Contact> contacts)
         {
             for (int pass = 0; pass < 3; pass++)
             {
@@ -182,7 +182,7 @@ namespace UnityEngine
                     foreach (SimCollider b in world)
                     {
                         if (!CanCollide(a, b) || !Overlaps(a.min, a.max, b.min, b.max, ContactRange)) continue;
-                        double gap = Geometry.Gap(a.s, b.s, out D3 n, out D3 p);
+                        double gap = PhysicsGeometry.Gap(a.s, b.s, out Vec3d n);
                         if (gap >= 0) continue;
                         double push = Math.Min(-gap + Skin, Math.Max(0, rb.maxDepenetrationVelocity) * dt);
                         Translate(rb, own, n * push);
@@ -196,20 +196,20 @@ namespace UnityEngine
                 foreach (SimCollider b in world)
                 {
                     if (!CanCollide(a, b) || !Overlaps(a.min, a.max, b.min, b.max, ContactRange)) continue;
-                    double gap = Geometry.Gap(a.s, b.s, out D3 n, out D3 p);
+                    double gap = PhysicsGeometry.Gap(a.s, b.s, out Vec3d n, out Vec3d p);
                     if (gap <= ContactRange)
                         contacts.Add(new Contact { self = a.c, other = b.c, point = p, normal = n, gap = gap, relVel = v - OtherVelocity(rb, b.c) });
                 }
         }
 
-        private static void Translate(Rigidbody rb, List<SimCollider> own, D3 delta)
+        private static void Translate(Rigidbody rb, List<SimCollider> own, Vec3d delta)
         {
             Transform t = rb.transform;
-            t.position = (new D3(t.position) + delta).ToVector3();
+            t.position = (new Vec3d(t.position) + delta).ToVector3();
             foreach (SimCollider sc in own) sc.Refresh();
         }
 
-        private static bool Overlaps(D3 amin, D3 amax, D3 bmin, D3 bmax, double margin)
+        private static bool Overlaps(Vec3d amin, Vec3d amax, Vec3d bmin, Vec3d bmax, double margin)
         {
             return amin.x <= bmax.x + margin && amin.y <= bmax.y + margin && amin.z <= bmax.z + margin
                 && bmin.x <= amax.x + margin && bmin.y <= amax.y + margin && bmin.z <= amax.z + margin;
@@ -230,20 +230,20 @@ namespace UnityEngine
             return !GetIgnoreLayerCollision(la, lb) || (incA & (1 << lb)) != 0 || (incB & (1 << la)) != 0;
         }
 
-        private static D3 OtherVelocity(Rigidbody self, Collider other)
+        private static Vec3d OtherVelocity(Rigidbody self, Collider other)
         {
             Rigidbody ob = other.attachedRigidbody;
-            return ob != null && !ReferenceEquals(ob, self) ? new D3(ob.m_Velocity) : new D3();
+            return ob != null && !ReferenceEquals(ob, self) ? new Vec3d(ob.m_Velocity) : new Vec3d();
         }
 
         // Velocity response at a contact with normal n (from other toward self): the approach is
         // removed, rebounding by the combined bounciness when faster than bounceThreshold, and
         // the sliding is slowed by the combined friction; spin drops with the sliding.
-        private static void Respond(Rigidbody rb, Collider self, Collider other, D3 n, ref D3 v, ref D3 w)
+        private static void Respond(Rigidbody rb, Collider self, Collider other, Vec3d n, ref Vec3d v, ref Vec3d w)
         {
-            D3 vo = OtherVelocity(rb, other);
-            D3 vr = v - vo;
-            double vn = D3.Dot(vr, n);
+            Vec3d vo = OtherVelocity(rb, other);
+            Vec3d vr = v - vo;
+            double vn = Vec3d.Dot(vr, n);
             if (vn >= 0) return;
             PhysicsMaterial ma = self != null ? self.sharedMaterial : null, mb = other.sharedMaterial;
             double e = Combine(ma != null ? ma.bounciness : 0f, ma != null ? ma.bounceCombine : PhysicsMaterialCombine.Average, mb != null ? mb.bounciness : 0f, mb != null ? mb.bounceCombine : PhysicsMaterialCombine.Average);
@@ -253,11 +253,11 @@ namespace UnityEngine
             double mud = Combine(ma != null ? ma.dynamicFriction : 0.6f, fa, mb != null ? mb.dynamicFriction : 0.6f, fb);
             double mus = Math.Max(mud, Combine(ma != null ? ma.staticFriction : 0.6f, fa, mb != null ? mb.staticFriction : 0.6f, fb));
             double jn = -(1 + e) * vn;
-            D3 vt = vr - n * vn;
+            Vec3d vt = vr - n * vn;
             double ts = vt.Len, k = 0;
             if (ts > 1e-9)
             {
-                vt = ts <= mus * jn ? new D3() : vt * (1 - Math.Max(0, mud) * jn / ts);
+                vt = ts <= mus * jn ? new Vec3d() : vt * (1 - Math.Max(0, mud) * jn / ts);
                 k = vt.Len / ts;
             }
             w = w * k;
@@ -282,7 +282,7 @@ namespace UnityEngine
             return m == PhysicsMaterialCombine.Minimum ? 1 : m == PhysicsMaterialCombine.Multiply ? 2 : m == PhysicsMaterialCombine.Maximum ? 3 : 0;
         }
 
-        private static void Constrain(Rigidbody rb, ref D3 v, ref D3 w)
+        private static void Constrain(Rigidbody rb, ref Vec3d v, ref Vec3d w)
         {
             RigidbodyConstraints c = rb.constraints;
             if (c == RigidbodyConstraints.None) return;
@@ -303,7 +303,7 @@ namespace UnityEngine
             Send(ct.other, ct.self, ct.point, -ct.normal, ct.gap, -ct.relVel);
         }
 
-        private static void Send(Collider self, Collider other, D3 point, D3 normal, double gap, D3 relVel)
+        private static void Send(Collider self, Collider other, Vec3d point, Vec3d normal, double gap, Vec3d relVel)
         {
             Rigidbody rb = self.attachedRigidbody;
             GameObject receiver = rb != null ? rb.gameObject : self.gameObject;

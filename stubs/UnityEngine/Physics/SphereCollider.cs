@@ -11,13 +11,13 @@ namespace UnityEngine
         public Vector3 center { get { return m_Center; } set { m_Center = value; } }
         public float radius { get { return m_Radius; } set { m_Radius = value; } }
 
-        internal override bool TryGetShape(Vector3 position, Quaternion rotation, out Shape shape)
+        internal override bool TryGetShape(Vector3 position, Quaternion rotation, out PhysicsShape shape)
         {
             Vector3 s = transform.lossyScale;
             // The radius follows the largest scale axis.
             double k = Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
-            D3 c = PointAt(position, rotation, m_Center, s);
-            shape = Shape.Segment(c, c, Math.Abs(m_Radius) * k);
+            Vec3d c = PointAt(position, rotation, m_Center, s);
+            shape = PhysicsShape.Segment(c, c, Math.Abs(m_Radius) * k);
             return true;
         }
     }
