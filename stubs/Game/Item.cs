@@ -8,7 +8,6 @@ public class Item : MonoBehaviour
     [Flags]
     public enum ItemTags
     {
-        None = 0,
         NoThrowSpin = 1
     }
 

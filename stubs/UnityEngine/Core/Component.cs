@@ -18,14 +18,6 @@ namespace UnityEngine
             set { if (Owner != null) Owner.name = value; else base.name = value; }
         }
 
-        public string tag
-        {
-            get { return Owner.tag; }
-            set { Owner.tag = value; }
-        }
-
-        public bool CompareTag(string t) { return Owner.CompareTag(t); }
-
         public T GetComponent<T>() { return Owner.GetComponent<T>(); }
 
         public Component GetComponent(Type type) { return Owner.GetComponent(type); }

@@ -20,22 +20,10 @@ namespace UnityEngine
 
         public Vector3 localScale { get { return _localScale; } set { _localScale = value; } }
 
-        public Vector3 localEulerAngles { get { return _localRotation.eulerAngles; } set { _localRotation = Quaternion.Euler(value); } }
-
         public Transform parent
         {
             get { return _parent; }
             set { SetParent(value, true); }
-        }
-
-        public Transform root
-        {
-            get
-            {
-                Transform t = this;
-                while (t._parent != null) t = t._parent;
-                return t;
-            }
         }
 
         public int childCount { get { return _children.Count; } }
@@ -54,13 +42,9 @@ namespace UnityEngine
             set { _localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value; }
         }
 
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-
         public Vector3 lossyScale { get { return _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale); } }
 
         public Vector3 forward { get { return rotation * Vector3.forward; } }
-
-        public Vector3 right { get { return rotation * Vector3.right; } }
 
         public Vector3 up { get { return rotation * Vector3.up; } }
 
@@ -82,22 +66,6 @@ namespace UnityEngine
             return Unscale(Quaternion.Inverse(_localRotation) * (p - _localPosition), _localScale);
         }
 
-        public Vector3 TransformVector(Vector3 vector)
-        {
-            Vector3 v = _localRotation * Vector3.Scale(_localScale, vector);
-            return _parent == null ? v : _parent.TransformVector(v);
-        }
-
-        public Vector3 InverseTransformVector(Vector3 vector)
-        {
-            Vector3 v = _parent == null ? vector : _parent.InverseTransformVector(vector);
-            return Unscale(Quaternion.Inverse(_localRotation) * v, _localScale);
-        }
-
-        public Vector3 TransformDirection(Vector3 direction) { return rotation * direction; }
-
-        public Vector3 InverseTransformDirection(Vector3 direction) { return Quaternion.Inverse(rotation) * direction; }
-
         private static Vector3 Unscale(Vector3 v, Vector3 s)
         {
             return new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
@@ -109,8 +77,6 @@ namespace UnityEngine
                 if (t == parent) return true;
             return false;
         }
-
-        public void SetParent(Transform parent) { SetParent(parent, true); }
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {

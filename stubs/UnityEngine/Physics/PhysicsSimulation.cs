@@ -298,17 +298,17 @@ namespace UnityEngine
         private static void Notify(Contact ct)
         {
             if (ct.self == null || ct.other == null) return;
-            Send(ct.self, ct.other, ct.point, ct.normal, ct.gap, ct.relVel);
+            Send(ct.self, ct.other, ct.point, ct.normal, ct.relVel);
             if (ct.self == null || ct.other == null) return;
-            Send(ct.other, ct.self, ct.point, -ct.normal, ct.gap, -ct.relVel);
+            Send(ct.other, ct.self, ct.point, -ct.normal, -ct.relVel);
         }
 
-        private static void Send(Collider self, Collider other, Vec3d point, Vec3d normal, double gap, Vec3d relVel)
+        private static void Send(Collider self, Collider other, Vec3d point, Vec3d normal, Vec3d relVel)
         {
             Rigidbody rb = self.attachedRigidbody;
             GameObject receiver = rb != null ? rb.gameObject : self.gameObject;
             if (receiver == null) return;
-            var cp = new ContactPoint { m_Point = point.ToVector3(), m_Normal = normal.ToVector3(), m_Separation = (float)gap, m_This = self, m_Other = other };
+            var cp = new ContactPoint { m_Point = point.ToVector3(), m_Normal = normal.ToVector3() };
             var col = new Collision { m_Collider = other, m_RelativeVelocity = relVel.ToVector3(), m_Contacts = new[] { cp } };
             receiver.SendMessage("OnCollisionEnter", col, SendMessageOptions.DontRequireReceiver);
         }

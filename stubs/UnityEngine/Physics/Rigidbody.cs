@@ -5,13 +5,11 @@ namespace UnityEngine
 {
     public enum RigidbodyInterpolation
     {
-        None = 0,
         Interpolate = 1
     }
 
     public enum CollisionDetectionMode
     {
-        Discrete = 0,
         ContinuousDynamic = 2
     }
 
@@ -87,13 +85,6 @@ namespace UnityEngine
 
         public void WakeUp() { m_Sleeping = false; m_StillTime = 0f; }
         public bool IsSleeping() { return m_Sleeping; }
-
-        public void Sleep()
-        {
-            m_Sleeping = true;
-            m_Velocity = new Vector3(0f, 0f, 0f);
-            m_AngularVelocity = new Vector3(0f, 0f, 0f);
-        }
 
         internal override void OnAttached()
         {

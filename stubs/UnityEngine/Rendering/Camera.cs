@@ -4,17 +4,12 @@ namespace UnityEngine
 {
     public enum CameraClearFlags
     {
-        Skybox = 1,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
+        Skybox = 1
     }
 
     public enum StereoTargetEyeMask
     {
         None = 0,
-        Left = 1,
-        Right = 2,
         Both = 3
     }
 
@@ -30,7 +25,6 @@ namespace UnityEngine
         private bool m_AllowMSAA = true;
         private StereoTargetEyeMask m_StereoTargetEye = StereoTargetEyeMask.Both;
         private RenderTexture m_TargetTexture;
-        private float m_Aspect = -1f;   // negative: follow the target texture or the screen
 
         /// <summary>The first enabled camera on an active object tagged "MainCamera", or null.</summary>
         public static Camera main
@@ -101,18 +95,6 @@ namespace UnityEngine
         {
             get { return m_TargetTexture; }
             set { m_TargetTexture = value; }
-        }
-
-        /// <summary>Width over height of the target texture (or the screen) unless set explicitly.</summary>
-        public float aspect
-        {
-            get
-            {
-                if (m_Aspect > 0f) return m_Aspect;
-                if (m_TargetTexture != null) return (float)m_TargetTexture.width / m_TargetTexture.height;
-                return Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
-            }
-            set { m_Aspect = value; }
         }
     }
 }

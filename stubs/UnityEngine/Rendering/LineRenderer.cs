@@ -6,16 +6,12 @@ namespace UnityEngine
 {
     public enum LineAlignment
     {
-        View = 0,
-        TransformZ = 1
+        View = 0
     }
 
     public enum LineTextureMode
     {
-        Stretch = 0,
-        Tile = 1,
-        DistributePerSegment = 2,
-        RepeatPerSegment = 3
+        Stretch = 0
     }
 
     public class LineRenderer : Renderer
@@ -121,12 +117,6 @@ namespace UnityEngine
                 Keyframe[] keys = value != null ? value.keys : null;
                 m_WidthKeys = keys != null && keys.Length > 0 ? (Keyframe[])keys.Clone() : new[] { new Keyframe(0f, 1f, 0f, 0f) };
             }
-        }
-
-        public float widthMultiplier
-        {
-            get { return m_WidthMultiplier; }
-            set { m_WidthMultiplier = value; }
         }
 
         public Color startColor

@@ -112,12 +112,6 @@ namespace UnityEngine
             if (HasProperty(name)) m_Floats[name] = value;
         }
 
-        public float GetFloat(string name)
-        {
-            float f;
-            return m_Floats.TryGetValue(name, out f) ? f : 0f;
-        }
-
         public void SetTexture(string name, Texture value)
         {
             if (HasProperty(name)) m_Textures[name] = value;
@@ -129,18 +123,6 @@ namespace UnityEngine
             return m_Textures.TryGetValue(name, out t) ? t : null;
         }
 
-        /// <summary>The main colour: _Color, or _BaseColor on shaders that use that name.</summary>
-        public Color color
-        {
-            get { return GetColor(MainColorProperty()); }
-            set { SetColor(MainColorProperty(), value); }
-        }
-
-        private string MainColorProperty()
-        {
-            return !HasProperty("_Color") && HasProperty("_BaseColor") ? "_BaseColor" : "_Color";
-        }
-
         public void EnableKeyword(string keyword)
         {
             if (keyword != null) m_Keywords.Add(keyword);
@@ -149,11 +131,6 @@ namespace UnityEngine
         public void DisableKeyword(string keyword)
         {
             if (keyword != null) m_Keywords.Remove(keyword);
-        }
-
-        public bool IsKeywordEnabled(string keyword)
-        {
-            return keyword != null && m_Keywords.Contains(keyword);
         }
 
         /// <summary>Geometry (2000) until set; a negative value goes back to that default.</summary>

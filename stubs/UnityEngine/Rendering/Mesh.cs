@@ -50,8 +50,6 @@ namespace UnityEngine
             }
         }
 
-        public int vertexCount { get { return m_Vertices.Length; } }
-
         // All stand-in meshes keep their CPU data.
         public bool isReadable { get { return true; } }
 
@@ -76,43 +74,16 @@ namespace UnityEngine
             }
             m_Bounds = new Bounds((min + max) * 0.5f, max - min);
         }
-
-        internal Mesh Copy()
-        {
-            Mesh m = new Mesh();
-            m.name = name + " Instance";
-            m.m_Vertices = (Vector3[])m_Vertices.Clone();
-            m.m_Normals = (Vector3[])m_Normals.Clone();
-            m.m_Uv = (Vector2[])m_Uv.Clone();
-            m.m_Triangles = (int[])m_Triangles.Clone();
-            m.m_Bounds = m_Bounds;
-            return m;
-        }
     }
 
     public sealed class MeshFilter : Component
     {
         private Mesh m_Mesh;
-        // The mesh this filter copied for itself through `mesh`; runtime only.
-        [System.NonSerialized] private Mesh m_OwnMesh;
 
         public Mesh sharedMesh
         {
             get { return m_Mesh; }
             set { m_Mesh = value; }
-        }
-
-        /// <summary>This filter's own mesh: the shared mesh is copied on first use, as Unity does.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh != null && (object)m_Mesh == m_OwnMesh) return m_Mesh;
-                m_OwnMesh = m_Mesh != null ? m_Mesh.Copy() : new Mesh();
-                m_Mesh = m_OwnMesh;
-                return m_Mesh;
-            }
-            set { m_Mesh = value; m_OwnMesh = value; }
         }
     }
 }

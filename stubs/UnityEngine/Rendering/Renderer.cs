@@ -61,12 +61,6 @@ namespace UnityEngine
             set { sharedMaterial = value; }
         }
 
-        public Material[] materials
-        {
-            get { return sharedMaterials; }
-            set { sharedMaterials = value; }
-        }
-
         /// <summary>World-space box of what this renderer draws; empty while inactive or disabled.</summary>
         public Bounds bounds
         {

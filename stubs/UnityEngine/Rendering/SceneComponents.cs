@@ -10,22 +10,9 @@ namespace UnityEngine
 
     public sealed class ParticleSystem : Component
     {
-        // Plays on awake: a system plays while its object is active until stopped. Runtime state only.
-        [System.NonSerialized] private bool m_Stopped;
-
-        public bool isPlaying
-        {
-            get { return !m_Stopped && gameObject != null && gameObject.activeInHierarchy; }
-        }
-
-        /// <summary>Stops this system and, with <paramref name="withChildren"/>, every system below it.</summary>
-        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
-        {
-            m_Stopped = true;
-            if (!withChildren) return;
-            foreach (ParticleSystem ps in gameObject.GetComponentsInChildren<ParticleSystem>(true))
-                ps.m_Stopped = true;
-        }
+        // Nothing plays here, so there is nothing to stop.
+        // No particles are simulated here, so stopping has nothing to clear.
+        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { }
     }
 
     public sealed class Light : Behaviour

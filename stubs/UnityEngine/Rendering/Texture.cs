@@ -38,8 +38,6 @@ namespace UnityEngine
 
         private readonly Color[] m_Pixels;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
         // Format and mip chain only matter to a GPU; pixels are kept as Color.
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : base(width, height)
         {
@@ -74,11 +72,6 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color color)
         {
             m_Pixels[Index(x, y)] = color;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            return m_Pixels[Index(x, y)];
         }
 
         // There is no GPU copy to upload to: the CPU pixels are the texture.
