@@ -11,7 +11,6 @@ namespace UnityEngine
     public sealed class ParticleSystem : Component
     {
         // Nothing plays here, so there is nothing to stop.
-        // No particles are simulated here, so stopping has nothing to clear.
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { }
     }
 
