@@ -113,6 +113,12 @@ namespace UltimatePrediction.Tests
             Near(Vector3.up, platform.transform.up);
             Assert.NotNull(Host.Shown("UP_ColliderBox"));
             Assert.Null(Host.Shown("UP_Radius"));
+            Assert.All(platform.GetComponentsInChildren<Renderer>(), r => Assert.True(r.enabled));
+            // With the ghost switched off the platform's box stays and its model goes.
+            Cfg.ShowResultGhost.Value = false;
+            Host.Frames(1);
+            Assert.All(platform.GetComponentsInChildren<Renderer>(), r => Assert.False(r.enabled));
+            Assert.NotNull(Host.Shown("UP_ColliderBox"));
 
             Host.Hold("HealingShroom", 0f, 10f);
             Host.Frames(2);
