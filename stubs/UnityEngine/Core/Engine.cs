@@ -101,7 +101,7 @@ namespace UnityEngine
 
         internal static void Call(MonoBehaviour mb, string method)
         {
-            MethodInfo m = FindMethod(mb.GetType(), method, null);
+            MethodInfo m = FindMethod(mb.GetType(), method);
             if (m != null) Invoke(mb, m, null);
         }
 
@@ -115,7 +115,7 @@ namespace UnityEngine
         }
 
         /// <summary>The message method of that name (private ones and base classes' too), taking no argument or one.</summary>
-        internal static MethodInfo FindMethod(Type type, string name, Type argType)
+        internal static MethodInfo FindMethod(Type type, string name)
         {
             if (Methods.TryGetValue((type, name), out MethodInfo cached)) return cached;
             MethodInfo found = null;

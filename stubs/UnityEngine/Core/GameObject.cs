@@ -159,7 +159,7 @@ namespace UnityEngine
             {
                 MonoBehaviour mb = c as MonoBehaviour;
                 if (mb == null || !mb.enabled || mb._destroyed) continue;
-                MethodInfo m = Engine.FindMethod(mb.GetType(), methodName, value != null ? value.GetType() : null);
+                MethodInfo m = Engine.FindMethod(mb.GetType(), methodName);
                 if (m == null) continue;
                 received = true;
                 Engine.Invoke(mb, m, m.GetParameters().Length == 1 ? new[] { value } : null);
