@@ -363,7 +363,7 @@ namespace UltimatePrediction
 			if (!PickBest(n, out var best, out float bestD)) return 0;
 			// 一次法线更新。只有重算出的支持向量明显不同才再射一次。
 			var motionLocal = inv * dir;
-			var normalLocal = inv * best.normal;
+			var normalLocal = inv * -best.normal;
 			// Refines only when the surface normal is not almost opposite the motion, in
 			// item-local space.
 			if (UnityEngine.Vector3.Dot(normalLocal, motionLocal) < 0.999f)
@@ -378,7 +378,7 @@ namespace UltimatePrediction
 			// Resolve reads this to place a hull probe, so it must run before the next sweep
 			// overwrites it. It is taken against the winning hit's normal, not the motion
 			// direction.
-			sp.LastSupportLocal = SupportLocal(hull, inv * best.normal);
+			sp.LastSupportLocal = SupportLocal(hull, inv * -best.normal);
 			// Hands back one hit in slot 0, so Sweep treats a hull like the other shapes.
 			_castHits[0] = best;
 			return 1;

@@ -111,6 +111,16 @@ namespace UltimatePrediction.Tests
             Assert.True(sim.RestPoint.y > 1f);
             Assert.True(sim.Velocities.Last().y < -3f);
             Assert.False(sim.HasImpact);
+
+            // A readable mesh collider sweeps as a hull and rests on its face, not sunk into the floor.
+            Item pack = Host.Hold("Backpack");
+            BoxCollider box = pack.GetComponentInChildren<BoxCollider>();
+            MeshCollider mesh = box.gameObject.AddComponent<MeshCollider>();
+            mesh.sharedMesh = box.GetComponent<MeshFilter>().sharedMesh;
+            box.enabled = false;
+            pack.colliders = new Collider[] { mesh };
+            sim.Simulate(pack, Host.Player, new Vector3(0f, 1f, 3f), Quaternion.identity, Vector3.down, Vector3.zero);
+            Assert.InRange(sim.RestPoint.y, 0.25f, 0.3f);
         }
 
         [Fact]
