@@ -259,8 +259,9 @@ internal sealed class PrecisionProbe
         }
         _ownerIgnores.Clear();
         _ownerIgnoreTimer = 0f;
-        // This static set is shared by every probe.
-        ProbeColliders.Clear();
+        // This static set is shared by every probe, so only this probe's colliders, and any
+        // already destroyed, leave it.
+        ProbeColliders.RemoveWhere(c => c == null || (_probe != null && c.transform.IsChildOf(_probe.transform)));
         if (_probe != null)
         {
             // Deactivating takes the clone out of physics at once, while Destroy only happens

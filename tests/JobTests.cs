@@ -174,12 +174,17 @@ namespace UltimatePrediction.Tests
         public void Precision_key_flies_a_probe_clone_until_it_rests_and_the_observer_follows_it()
         {
             Host.Start();
-            Host.Hold("Basketball", 0f, 30f);
+            Item ball = Host.Hold("Basketball", 0f, 30f);
             Host.Charge(0.5f);
             Host.Key(KeyCode.Mouse1, true);
             Host.Frames(20);
             GameObject probe = Host.Shown("UP_Preview_Basketball");
             Assert.True(probe.transform.position.y > 1.5f);
+            // Another probe stopping leaves this probe's colliders excluded.
+            var other = new PrecisionProbe();
+            other.Start(ball, Host.Player, Vector3.forward, 10f);
+            other.Stop();
+            Assert.True(PrecisionProbe.IsProbeCollider(probe.GetComponentInChildren<Collider>()));
             Camera observer = Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).Single(c => c.name == "UltimatePrediction.ObserverCamera");
             Assert.True(Vector3.Angle(observer.transform.forward, probe.transform.position - observer.transform.position) < 10f);
 
