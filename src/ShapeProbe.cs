@@ -40,7 +40,7 @@ namespace UltimatePrediction
                 case CastShape.Sphere:
                     return Radius;
                 case CastShape.Capsule:
-                    return CapHeight * 0.5f + CapRadius;
+                    return Mathf.Max(CapHeight * 0.5f, CapRadius);
                 case CastShape.Hull:
                     float r = 0f;
                     for (int i = 0; i < HullPoints.Length; i++) { r = Mathf.Max(r, HullPoints[i].magnitude); }

@@ -544,11 +544,10 @@ namespace UltimatePrediction
             // forward axis that LookRotation needs.
             Vector3 up = wantedUp.normalized;
             Vector3 right = Vector3.Cross(Vector3.ProjectOnPlane(wantedRight, up).normalized, up);
-            // When wantedRight is parallel to up, its projection is zero, so wantedRight itself
-            // (or forward, if it is zero) is tried instead.
-            if (right.sqrMagnitude < 1e-8f) { right = Vector3.Cross(wantedRight.sqrMagnitude > 1e-8f ? wantedRight.normalized : Vector3.forward, up); }
-            // Still degenerate, for example with a zero wantedUp or a right vector that stays
-            // parallel to up, so identity is returned.
+            // When wantedRight is parallel to up or zero, its projection is zero, so forward is
+            // tried instead, or right when up lies along forward.
+            if (right.sqrMagnitude < 1e-8f) { right = Vector3.Cross(Mathf.Abs(up.z) < 0.999f ? Vector3.forward : Vector3.right, up); }
+            // Still degenerate, for example with a zero wantedUp, so identity is returned.
             if (right.sqrMagnitude < 1e-8f) { return Quaternion.identity; }
             return Quaternion.LookRotation(right, up);
         }

@@ -445,9 +445,8 @@ namespace UltimatePrediction
             if (right.sqrMagnitude < 1e-8f)
             {
                 // Reached when wantedRight is parallel to up or zero, and its projection
-                // normalizes to zero. A parallel wantedRight makes this cross zero too, which ends
-                // in identity below.
-                right = Vector3.Cross(wantedRight.sqrMagnitude > 1e-8f ? wantedRight.normalized : Vector3.forward, up);
+                // normalizes to zero. Forward is used instead, or right when up lies along forward.
+                right = Vector3.Cross(Mathf.Abs(up.z) < 0.999f ? Vector3.forward : Vector3.right, up);
             }
 
             if (right.sqrMagnitude < 1e-8f)
@@ -489,7 +488,7 @@ namespace UltimatePrediction
                 case CastShape.Sphere:
                     return Radius;
                 case CastShape.Capsule:
-                    return CapHeight * 0.5f + CapRadius;
+                    return Mathf.Max(CapHeight * 0.5f, CapRadius);
                 case CastShape.Hull:
                     float max = 0f;
                     for (int i = 0; i < HullPoints.Length; i++)
