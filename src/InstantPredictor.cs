@@ -360,7 +360,12 @@ namespace UltimatePrediction
 			// The ray starts 0.002 ahead of the support point, so travelOffset adds that back to
 			// make hull distances comparable with real shape casts.
 			int n = Physics.RaycastNonAlloc(center + worldRot * support + dir * 0.002f, dir, _castHits, castDist, _mask, QueryTriggerInteraction.Ignore);
-			if (!PickBest(n, out var best, out float bestD)) return 0;
+			bool found = PickBest(n, out var best, out float bestD);
+			// The lowest point along gravity can reach a floor before the point that leads the motion.
+			var low = SupportLocal(hull, inv * Physics.gravity.normalized);
+			n = Physics.RaycastNonAlloc(center + worldRot * low + dir * 0.002f, dir, _castHits, castDist, _mask, QueryTriggerInteraction.Ignore);
+			if (PickBest(n, out var bestLow, out float dLow) && dLow < bestD) { best = bestLow; bestD = dLow; support = low; found = true; }
+			if (!found) return 0;
 			// 一次法线更新。只有重算出的支持向量明显不同才再射一次。
 			var motionLocal = inv * dir;
 			var normalLocal = inv * -best.normal;
@@ -372,13 +377,13 @@ namespace UltimatePrediction
 				if ((refined - support).sqrMagnitude > 1e-08f)
 				{
 					n = Physics.RaycastNonAlloc(center + worldRot * refined + dir * 0.002f, dir, _castHits, castDist, _mask, QueryTriggerInteraction.Ignore);
-					if (PickBest(n, out var best2, out float d2) && d2 < bestD) best = best2;
+					if (PickBest(n, out var best2, out float d2) && d2 < bestD) { best = best2; support = refined; }
 				}
 			}
 			// Resolve reads this to place a hull probe, so it must run before the next sweep
-			// overwrites it. It is taken against the winning hit's normal, not the motion
-			// direction.
-			sp.LastSupportLocal = SupportLocal(hull, inv * -best.normal);
+			// overwrites it. It is the hull point whose ray gave the winning hit, so Resolve puts
+			// that point on the hit.
+			sp.LastSupportLocal = support;
 			// Hands back one hit in slot 0, so Sweep treats a hull like the other shapes.
 			_castHits[0] = best;
 			return 1;
@@ -636,7 +641,7 @@ namespace UltimatePrediction
 			else
 			{
 				float support = probe.Support(normal, frame);
-				p = hit.point + normal * (support + clearance);
+				p = hit.point - castRot * probe.LocalCenter + normal * (support + clearance);
 			}
 			float maxPush = seg.magnitude + probe.BoundingRadius() * 2f + 0.5f;
 			// A placement farther than the segment length plus two bounding radii plus 0.5 is

@@ -112,15 +112,25 @@ namespace UltimatePrediction.Tests
             Assert.True(sim.Velocities.Last().y < -3f);
             Assert.False(sim.HasImpact);
 
-            // A readable mesh collider sweeps as a hull and rests on its face, not sunk into the floor.
+            // A collider off the item's centre lands under its start, not carried along by each contact.
+            stone.transform.GetChild(0).localPosition = new Vector3(0.2f, 0f, 0f);
+            sim.Simulate(stone, Host.Player, new Vector3(0f, 1f, 3f), Quaternion.identity, Vector3.down, Vector3.zero);
+            Assert.Equal(0f, sim.RestPoint.x, 2);
+
+            // A readable mesh collider sweeps as a hull: it lands where its box does, and a spinning one
+            // still rests on the floor.
             Item pack = Host.Hold("Backpack");
+            sim.Simulate(pack, Host.Player, new Vector3(0f, 1f, 3f), Quaternion.identity, new Vector3(0f, 3f, 5f), Vector3.zero);
+            Vector3 boxRest = sim.RestPoint;
             BoxCollider box = pack.GetComponentInChildren<BoxCollider>();
             MeshCollider mesh = box.gameObject.AddComponent<MeshCollider>();
             mesh.sharedMesh = box.GetComponent<MeshFilter>().sharedMesh;
             box.enabled = false;
             pack.colliders = new Collider[] { mesh };
-            sim.Simulate(pack, Host.Player, new Vector3(0f, 1f, 3f), Quaternion.identity, Vector3.down, Vector3.zero);
-            Assert.InRange(sim.RestPoint.y, 0.25f, 0.3f);
+            sim.Simulate(pack, Host.Player, new Vector3(0f, 1f, 3f), Quaternion.identity, new Vector3(0f, 3f, 5f), Vector3.zero);
+            Near(boxRest, sim.RestPoint, 0.01f);
+            sim.Simulate(pack, Host.Player, new Vector3(0f, 1f, 3f), Quaternion.identity, new Vector3(0f, 3f, 5f), new Vector3(-5f, 0f, 0f));
+            Assert.InRange(sim.RestPoint.y, 0.1f, 0.4f);
         }
 
         [Fact]
