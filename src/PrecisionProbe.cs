@@ -646,7 +646,9 @@ internal sealed class PrecisionProbe
             // to the sweep set.
             if (hc == null || !_ignoreCtx.Colliders.Contains(hc)) { continue; }
             if (h.distance >= best) { continue; }
-            if (h.normal.sqrMagnitude < 1e-6f) { continue; }
+            // A sweep that starts inside a collider reports it at distance 0 with no contact
+            // point, so UnstickDynamics handles it instead.
+            if (h.distance <= 0f || h.normal.sqrMagnitude < 1e-6f) { continue; }
             best = h.distance;
             hitCol = hc;
             hitPoint = h.point;

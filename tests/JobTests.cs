@@ -196,6 +196,15 @@ namespace UltimatePrediction.Tests
             Host.Key(KeyCode.Mouse1, false);
             Host.Frames(1);
             Assert.Null(Host.Shown("UP_Preview_Basketball"));
+
+            // A probe that comes to lie in a teammate stays there and does not jump to the origin.
+            Host.Start();
+            GameWorld.SetTeammate(true);
+            Host.Hold("Backpack", 0f, 10f);
+            Host.Charge(0.1f);
+            Host.Key(KeyCode.Mouse1, true);
+            Host.Frames(200);
+            Assert.True(Host.Shown("UP_Preview_Backpack").transform.position.z > 0.5f);
         }
 
         [Fact]
