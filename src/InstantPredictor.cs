@@ -360,12 +360,13 @@ namespace UltimatePrediction
 			// The ray starts 0.002 ahead of the support point, so travelOffset adds that back to
 			// make hull distances comparable with real shape casts.
 			int n = Physics.RaycastNonAlloc(center + worldRot * support + dir * 0.002f, dir, _castHits, castDist, _mask, QueryTriggerInteraction.Ignore);
-			bool found = PickBest(n, out var best, out float bestD);
+			PickBest(n, out var best, out float bestD);
 			// The lowest point along gravity can reach a floor before the point that leads the motion.
 			var low = SupportLocal(hull, inv * Physics.gravity.normalized);
 			n = Physics.RaycastNonAlloc(center + worldRot * low + dir * 0.002f, dir, _castHits, castDist, _mask, QueryTriggerInteraction.Ignore);
-			if (PickBest(n, out var bestLow, out float dLow) && dLow < bestD) { best = bestLow; bestD = dLow; support = low; found = true; }
-			if (!found) return 0;
+			if (PickBest(n, out var bestLow, out float dLow) && dLow < bestD) { best = bestLow; bestD = dLow; support = low; }
+			// Neither ray hit anything.
+			if (bestD == float.MaxValue) return 0;
 			// 一次法线更新。只有重算出的支持向量明显不同才再射一次。
 			var motionLocal = inv * dir;
 			var normalLocal = inv * -best.normal;
