@@ -6,17 +6,17 @@ namespace UltimatePrediction
 {
 	internal sealed class InstantPredictor
 	{
-		private static UnityEngine.Vector3[] BuildEmbedDirs()
+		private static Vector3[] BuildEmbedDirs()
 		{
-			var list = new System.Collections.Generic.List<UnityEngine.Vector3>(26);
+			var list = new List<Vector3>(26);
 			// There are 26 unit directions, covering the faces, edges and corners of a cube.
 			for (int x = -1; x <= 1; x++)
 			for (int y = -1; y <= 1; y++)
 			for (int z = -1; z <= 1; z++)
-				if (x != 0 || y != 0 || z != 0) list.Add(new UnityEngine.Vector3(x, y, z).normalized);
+				if (x != 0 || y != 0 || z != 0) list.Add(new Vector3(x, y, z).normalized);
 			return list.ToArray();
 		}
-		private static readonly UnityEngine.Vector3[] EmbedDirs = BuildEmbedDirs();
+		private static readonly Vector3[] EmbedDirs = BuildEmbedDirs();
 
 		private const float MaxTime = 6f;
 		private const int MaxSteps = 900;
@@ -31,11 +31,11 @@ namespace UltimatePrediction
 		private const float DestroyHighY = 4000f;
 		private const float DestroyHold = 2f;
 
-		internal readonly System.Collections.Generic.List<UnityEngine.Vector3> Path = new System.Collections.Generic.List<UnityEngine.Vector3>(256);
-		internal readonly System.Collections.Generic.List<UnityEngine.Vector3> Velocities = new System.Collections.Generic.List<UnityEngine.Vector3>(256);
-		internal readonly System.Collections.Generic.List<float> Times = new System.Collections.Generic.List<float>(256);
-		internal readonly System.Collections.Generic.List<SimImpact> Impacts = new System.Collections.Generic.List<SimImpact>(8);
-		internal UnityEngine.Vector3 RestPoint;
+		internal readonly List<Vector3> Path = new List<Vector3>(256);
+		internal readonly List<Vector3> Velocities = new List<Vector3>(256);
+		internal readonly List<float> Times = new List<float>(256);
+		internal readonly List<SimImpact> Impacts = new List<SimImpact>(8);
+		internal Vector3 RestPoint;
 		internal bool Rested;
 		internal bool TimedOut;
 		internal bool Destroyed;
@@ -64,26 +64,26 @@ namespace UltimatePrediction
 		private float _basketballXzLoss;
 		private float _basketballYFall;
 		private bool _ignoreOwner;
-		private UnityEngine.Collider _lastImpactCollider;
-		private UnityEngine.Vector3 _lastImpactNormal;
+		private Collider _lastImpactCollider;
+		private Vector3 _lastImpactNormal;
 		private bool _contactSupports;
 		private float _destroyTimer;
 		private static bool _closestPointUnsupported;
 
-		private readonly System.Collections.Generic.List<ShapeProbe> _probes = new System.Collections.Generic.List<ShapeProbe>(4);
-		private readonly UnityEngine.RaycastHit[] _castHits = new UnityEngine.RaycastHit[64];
-		private readonly UnityEngine.Collider[] _overlapHits = new UnityEngine.Collider[32];
+		private readonly List<ShapeProbe> _probes = new List<ShapeProbe>(4);
+		private readonly RaycastHit[] _castHits = new RaycastHit[64];
+		private readonly Collider[] _overlapHits = new Collider[32];
 		private int _bounceCap = MaxBounces;
-		private readonly System.Collections.Generic.List<UnityEngine.Collider> _overlapColliders = new System.Collections.Generic.List<UnityEngine.Collider>(4);
-		private static readonly System.Collections.Generic.Dictionary<int, UnityEngine.Vector3[]> _rawHullCache = new System.Collections.Generic.Dictionary<int, UnityEngine.Vector3[]>();
-		private static readonly System.Collections.Generic.Dictionary<(int, UnityEngine.Vector3), UnityEngine.Vector3[]> _scaledHullCache = new System.Collections.Generic.Dictionary<(int, UnityEngine.Vector3), UnityEngine.Vector3[]>();
-		private readonly UnityEngine.RaycastHit[] _embedHits = new UnityEngine.RaycastHit[100];
+		private readonly List<Collider> _overlapColliders = new List<Collider>(4);
+		private static readonly Dictionary<int, Vector3[]> _rawHullCache = new Dictionary<int, Vector3[]>();
+		private static readonly Dictionary<(int, Vector3), Vector3[]> _scaledHullCache = new Dictionary<(int, Vector3), Vector3[]>();
+		private readonly RaycastHit[] _embedHits = new RaycastHit[100];
 		private float _lastImpactTime = -999f;
 		private float _sleepSpeed = 0.0707f;
 		private float _restSince = -1f;
 		private float _lastContactTime = -999f;
 		private float _contactFresh = 0.15f;
-		private static readonly System.Collections.Generic.Dictionary<int, int> _maskCache = new System.Collections.Generic.Dictionary<int, int>();
+		private static readonly Dictionary<int, int> _maskCache = new Dictionary<int, int>();
 
 		internal bool HasImpact { get { return Impacts.Count > 0; } }
 		/// <summary>
@@ -92,13 +92,13 @@ namespace UltimatePrediction
 		internal SimImpact FirstImpact { get { return Impacts[0]; } }
 
 		private static bool IsFinite(float f) { return !float.IsNaN(f) && !float.IsInfinity(f); }
-		private static bool IsFinite(UnityEngine.Vector3 v) { return IsFinite(v.x) && IsFinite(v.y) && IsFinite(v.z); }
-		private static bool IsFinite(UnityEngine.Quaternion q) { return IsFinite(q.x) && IsFinite(q.y) && IsFinite(q.z) && IsFinite(q.w); }
+		private static bool IsFinite(Vector3 v) { return IsFinite(v.x) && IsFinite(v.y) && IsFinite(v.z); }
+		private static bool IsFinite(Quaternion q) { return IsFinite(q.x) && IsFinite(q.y) && IsFinite(q.z) && IsFinite(q.w); }
 
 		internal void Reset()
 		{
 			Path.Clear(); Velocities.Clear(); Times.Clear(); Impacts.Clear();
-			RestPoint = UnityEngine.Vector3.zero;
+			RestPoint = Vector3.zero;
 			Rested = false; TimedOut = false; Destroyed = false; Finished = false;
 			TotalTime = 0f; BounceCount = 0; CastCount = 0; StopReason = "运行中";
 			_lastImpactCollider = null; _lastImpactTime = -999f; _contactSupports = false;
@@ -107,8 +107,8 @@ namespace UltimatePrediction
 
 		/// <summary>阶梯 Speculative Sweep + 同一滑动求解器。只保留首个关键停止终点。</summary>
 		internal void Simulate(Item item, Character owner,
-			UnityEngine.Vector3 startPos, UnityEngine.Quaternion startRot,
-			UnityEngine.Vector3 startVel, UnityEngine.Vector3 startAngVel,
+			Vector3 startPos, Quaternion startRot,
+			Vector3 startVel, Vector3 startAngVel,
 			StopRule stopRule = default(StopRule))
 		{
 			Reset();
@@ -133,7 +133,7 @@ namespace UltimatePrediction
 			_bounceThreshold = Mathf.Max(0f, Physics.bounceThreshold);
 			float maxSupport = 0.15f;
 			for (int i = 0; i < _probes.Count; i++)
-				maxSupport = Mathf.Max(maxSupport, _probes[i].Support(UnityEngine.Vector3.up, UnityEngine.Quaternion.identity));
+				maxSupport = Mathf.Max(maxSupport, _probes[i].Support(Vector3.up, Quaternion.identity));
 			// The cast stride grows with the upward support of the largest probe. A support of 0.5
 			// gives 1.5, and anything up to about 0.27 stays at the 0.8 floor.
 			_castStep = Mathf.Max(MinCastStep, maxSupport * 3f);
@@ -181,7 +181,7 @@ namespace UltimatePrediction
 				if (w.sqrMagnitude > 1e-08f)
 				{
 					float wm = w.magnitude;
-					rot = UnityEngine.Quaternion.Normalize(UnityEngine.Quaternion.AngleAxis(wm * dt * Mathf.Rad2Deg, w / wm) * rot);
+					rot = Quaternion.Normalize(Quaternion.AngleAxis(wm * dt * Mathf.Rad2Deg, w / wm) * rot);
 				}
 				t += dt;
 				if (!IsFinite(p) || !IsFinite(v) || !IsFinite(w)) { StopReason = "非有限值"; RestPoint = p; TotalTime = t; return; }
@@ -291,13 +291,13 @@ namespace UltimatePrediction
 			StopReason = "最大步数"; RestPoint = p; TotalTime = t; TimedOut = true;
 		}
 
-		private bool Sweep(UnityEngine.Vector3 origin, UnityEngine.Quaternion rot, UnityEngine.Vector3 seg, out UnityEngine.RaycastHit hit, out ShapeProbe probe, out float travel)
+		private bool Sweep(Vector3 origin, Quaternion rot, Vector3 seg, out RaycastHit hit, out ShapeProbe probe, out float travel)
 		{
 			var dir = seg / seg.magnitude;
 			float dist = seg.magnitude;
 			travel = 0f;
 			float best = float.MaxValue;
-			hit = default(UnityEngine.RaycastHit);
+			hit = default(RaycastHit);
 			probe = null;
 			_overlapColliders.Clear();
 			CastCount++;
@@ -350,11 +350,11 @@ namespace UltimatePrediction
 		/// <summary>
 		/// 连续 Hull 支持扫射：先用方向支持点射出原始 hull 边界，再用找到的法线重算一次，收敛到沿运动方向最先接近的凸壳点。
 		/// </summary>
-		private int SweepHull(ShapeProbe sp, UnityEngine.Vector3 center, UnityEngine.Quaternion worldRot, UnityEngine.Vector3 dir, float dist, out float travelOffset)
+		private int SweepHull(ShapeProbe sp, Vector3 center, Quaternion worldRot, Vector3 dir, float dist, out float travelOffset)
 		{
 			travelOffset = 0.002f;
 			var hull = sp.HullPoints;
-			var inv = UnityEngine.Quaternion.Inverse(worldRot);
+			var inv = Quaternion.Inverse(worldRot);
 			float castDist = dist + 0.002f;
 			var support = SupportLocal(hull, inv * dir);
 			// The ray starts 0.002 ahead of the support point, so travelOffset adds that back to
@@ -372,7 +372,7 @@ namespace UltimatePrediction
 			var normalLocal = inv * -best.normal;
 			// Refines only when the surface normal is not almost opposite the motion, in
 			// item-local space.
-			if (UnityEngine.Vector3.Dot(normalLocal, motionLocal) < 0.999f)
+			if (Vector3.Dot(normalLocal, motionLocal) < 0.999f)
 			{
 				var refined = SupportLocal(hull, normalLocal);
 				if ((refined - support).sqrMagnitude > 1e-08f)
@@ -390,9 +390,9 @@ namespace UltimatePrediction
 			return 1;
 		}
 
-		private bool PickBest(int count, out UnityEngine.RaycastHit bestHit, out float bestDistance)
+		private bool PickBest(int count, out RaycastHit bestHit, out float bestDistance)
 		{
-			bestHit = default(UnityEngine.RaycastHit);
+			bestHit = default(RaycastHit);
 			bestDistance = float.MaxValue;
 			for (int j = 0; j < count; j++)
 			{
@@ -405,19 +405,19 @@ namespace UltimatePrediction
 			return bestDistance < float.MaxValue;
 		}
 
-		private static UnityEngine.Vector3 SupportLocal(UnityEngine.Vector3[] hull, UnityEngine.Vector3 localDir)
+		private static Vector3 SupportLocal(Vector3[] hull, Vector3 localDir)
 		{
-			var result = UnityEngine.Vector3.zero;
+			var result = Vector3.zero;
 			float best = float.MinValue;
 			for (int i = 0; i < hull.Length; i++)
 			{
-				float d = UnityEngine.Vector3.Dot(hull[i], localDir);
+				float d = Vector3.Dot(hull[i], localDir);
 				if (d > best) { best = d; result = hull[i]; }
 			}
 			return result;
 		}
 
-		private bool PushOutOfGeometry(ref UnityEngine.Vector3 p, UnityEngine.Quaternion rot, UnityEngine.Vector3 motionDir)
+		private bool PushOutOfGeometry(ref Vector3 p, Quaternion rot, Vector3 motionDir)
 		{
 			bool hitBackup = Physics.queriesHitBackfaces;
 			// Back faces must register so that rays cast from inside a mesh report the face they
@@ -433,10 +433,10 @@ namespace UltimatePrediction
 					float boundR = sp.BoundingRadius();
 					float maxRay = boundR * 2f + 0.5f;
 					float bestPush = 0f;
-					UnityEngine.Vector3 bestDir = UnityEngine.Vector3.zero;
+					Vector3 bestDir = Vector3.zero;
 					float nearestDist = float.MaxValue;
 					float nearestExtent = 0f;
-					UnityEngine.Vector3 nearestDir = UnityEngine.Vector3.zero;
+					Vector3 nearestDir = Vector3.zero;
 					for (int i = 0; i < EmbedDirs.Length; i++)
 					{
 						var d = EmbedDirs[i];
@@ -451,7 +451,7 @@ namespace UltimatePrediction
 						}
 						if (haveHit)
 						{
-							float dot = UnityEngine.Vector3.Dot(nearest.normal, d);
+							float dot = Vector3.Dot(nearest.normal, d);
 							// A normal along the ray means a back face was hit, so the center is
 							// inside and this direction is an exit. A normal against the ray, at a
 							// dot below -0.2, is a face in front, and the shape may reach past it.
@@ -460,13 +460,13 @@ namespace UltimatePrediction
 							// Exits that point against the motion score at half their distance, so
 							// backing out along the path wins unless it is more than twice as far.
 							// For example, 0.6 behind scores 0.3 and beats 0.4 ahead.
-							float push = UnityEngine.Vector3.Dot(d, -motionDir) > 0f ? nearest.distance * 0.5f : nearest.distance;
+							float push = Vector3.Dot(d, -motionDir) > 0f ? nearest.distance * 0.5f : nearest.distance;
 							if (push < nearestDist) { nearestDist = push; nearestExtent = nearest.distance; nearestDir = d; }
 						}
 						else if (dot < -0.2f)
 						{
 							var normal = nearest.normal;
-							float signed = UnityEngine.Vector3.Dot(center - nearest.point, normal);
+							float signed = Vector3.Dot(center - nearest.point, normal);
 							float extent = sp.Support(-normal, worldRot);
 							// A positive value means the shape extends past this face by that much
 							// along its normal.
@@ -504,7 +504,7 @@ namespace UltimatePrediction
 			finally { Physics.queriesHitBackfaces = hitBackup; }
 		}
 
-		private bool Depenetrate(ref UnityEngine.Vector3 p, ref UnityEngine.Quaternion rot)
+		private bool Depenetrate(ref Vector3 p, ref Quaternion rot)
 		{
 			float total = 0f;
 			bool changed = false;
@@ -525,24 +525,24 @@ namespace UltimatePrediction
 					// Exact-pose penetration keeps the item's local center offset. Base centers must never be used here.
 					var poseP = p + rot * sp.LocalPosePosition;
 					var poseRot = rot * sp.LocalPoseRotation;
-					UnityEngine.Vector3 dir;
+					Vector3 dir;
 					float push;
-					if (UnityEngine.Physics.ComputePenetration(sp.Source, poseP, poseRot, other, ((UnityEngine.Component)other).transform.position, ((UnityEngine.Component)other).transform.rotation, out UnityEngine.Vector3 dirN, out float range)
+					if (Physics.ComputePenetration(sp.Source, poseP, poseRot, other, other.transform.position, other.transform.rotation, out Vector3 dirN, out float range)
 						&& IsFinite(dirN) && IsFinite(range) && range > 0f)
 					{
 						float overlapExtent = 1f;
 						if (sp.Shape == CastShape.Box)
 						{
-							var ax = rot * UnityEngine.Vector3.right;
-							var ay = rot * UnityEngine.Vector3.up;
-							var az = rot * UnityEngine.Vector3.forward;
+							var ax = rot * Vector3.right;
+							var ay = rot * Vector3.up;
+							var az = rot * Vector3.forward;
 							// The sum of absolute axis projections runs from 1 for an axis-aligned
 							// direction to about 1.73 for a diagonal, and it scales the skin added
 							// to the push.
-							overlapExtent = UnityEngine.Mathf.Abs(UnityEngine.Vector3.Dot(dirN, ax)) + UnityEngine.Mathf.Abs(UnityEngine.Vector3.Dot(dirN, ay)) + UnityEngine.Mathf.Abs(UnityEngine.Vector3.Dot(dirN, az));
+							overlapExtent = Mathf.Abs(Vector3.Dot(dirN, ax)) + Mathf.Abs(Vector3.Dot(dirN, ay)) + Mathf.Abs(Vector3.Dot(dirN, az));
 						}
 						dir = dirN;
-						push = range + skin * UnityEngine.Mathf.Max(1f, overlapExtent) + 0.002f;
+						push = range + skin * Mathf.Max(1f, overlapExtent) + 0.002f;
 					}
 					else if (!TryClosestPointPush(sp, rot, other, center, skin, out dir, out push)) continue;
 					float maxPush = sp.BoundingRadius() * 2f + 0.5f;
@@ -558,9 +558,9 @@ namespace UltimatePrediction
 			return changed;
 		}
 
-		private bool TryClosestPointPush(ShapeProbe sp, UnityEngine.Quaternion rot, UnityEngine.Collider other, UnityEngine.Vector3 center, float skin, out UnityEngine.Vector3 dir, out float push)
+		private bool TryClosestPointPush(ShapeProbe sp, Quaternion rot, Collider other, Vector3 center, float skin, out Vector3 dir, out float push)
 		{
-			dir = UnityEngine.Vector3.zero;
+			dir = Vector3.zero;
 			push = 0f;
 			if (!TryClosestExit(other, center, sp.BoundingRadius(), out var exit, out bool inside)) return false;
 			var outward = exit - center;
@@ -576,7 +576,7 @@ namespace UltimatePrediction
 			return push > 0f;
 		}
 
-		private static bool TryClosestExit(UnityEngine.Collider other, UnityEngine.Vector3 center, float radius, out UnityEngine.Vector3 exit, out bool inside)
+		private static bool TryClosestExit(Collider other, Vector3 center, float radius, out Vector3 exit, out bool inside)
 		{
 			exit = center;
 			inside = true;
@@ -603,25 +603,25 @@ namespace UltimatePrediction
 			catch (Exception) { _closestPointUnsupported = true; return false; }
 		}
 
-		private static bool SupportsClosestPoint(UnityEngine.Collider c)
-			=> c is UnityEngine.BoxCollider || c is UnityEngine.SphereCollider || c is UnityEngine.CapsuleCollider ||
-				(c is UnityEngine.MeshCollider mesh && mesh != null && mesh.convex);
+		private static bool SupportsClosestPoint(Collider c)
+			=> c is BoxCollider || c is SphereCollider || c is CapsuleCollider ||
+				(c is MeshCollider mesh && mesh != null && mesh.convex);
 
-		private static UnityEngine.Vector3 AxisOffset(int i) => i == 0 ? UnityEngine.Vector3.right : i == 1 ? UnityEngine.Vector3.left :
-			i == 2 ? UnityEngine.Vector3.up : i == 3 ? UnityEngine.Vector3.down : i == 4 ? UnityEngine.Vector3.forward : UnityEngine.Vector3.back;
-		private bool Resolve(ref UnityEngine.Vector3 p, ref UnityEngine.Quaternion rot, ref UnityEngine.Vector3 v, ref UnityEngine.Vector3 w, RaycastHit hit, ShapeProbe probe, UnityEngine.Quaternion castRot, float t, UnityEngine.Vector3 seg, SimMode mode)
+		private static Vector3 AxisOffset(int i) => i == 0 ? Vector3.right : i == 1 ? Vector3.left :
+			i == 2 ? Vector3.up : i == 3 ? Vector3.down : i == 4 ? Vector3.forward : Vector3.back;
+		private bool Resolve(ref Vector3 p, ref Quaternion rot, ref Vector3 v, ref Vector3 w, RaycastHit hit, ShapeProbe probe, Quaternion castRot, float t, Vector3 seg, SimMode mode)
 		{
 			var normal = hit.normal;
 			var other = hit.collider;
 			var otherRb = other.attachedRigidbody;
-			var otherVel = otherRb != null ? otherRb.linearVelocity : UnityEngine.Vector3.zero;
+			var otherVel = otherRb != null ? otherRb.linearVelocity : Vector3.zero;
 			float rbSpeed = (v - otherVel).magnitude;
 			int layer = other.gameObject.layer;
 			// A repeat contact with the same collider within 0.15 s, with a normal within about 8
 			// degrees and a relative speed under 1, is not logged as a new impact or counted as a
 			// bounce.
 			bool duplicate = other == _lastImpactCollider && t - _lastImpactTime < 0.15f
-				&& UnityEngine.Vector3.Dot(normal, _lastImpactNormal) > 0.99f && rbSpeed < 1.0f;
+				&& Vector3.Dot(normal, _lastImpactNormal) > 0.99f && rbSpeed < 1.0f;
 			_lastImpactCollider = other; _lastImpactNormal = normal; _lastImpactTime = t;
 			if (!duplicate)
 			{
@@ -632,7 +632,7 @@ namespace UltimatePrediction
 			var frame = probe.WorldRotation(castRot);
 			// The gap kept from the surface is twice the larger contact offset, clamped to
 			// 0.005..0.02. A default offset of 0.01 gives 0.02.
-			float clearance = UnityEngine.Mathf.Clamp(2f * UnityEngine.Mathf.Max(UnityEngine.Physics.defaultContactOffset, UnityEngine.Mathf.Max(0f, hit.collider.contactOffset)), 0.005f, ClearanceMax);
+			float clearance = Mathf.Clamp(2f * Mathf.Max(Physics.defaultContactOffset, Mathf.Max(0f, hit.collider.contactOffset)), 0.005f, ClearanceMax);
 			var before = p;
 			if (probe.Shape == CastShape.Hull)
 			{
@@ -650,7 +650,7 @@ namespace UltimatePrediction
 			if (IsFinite(p) && (p - before).sqrMagnitude <= maxPush * maxPush) before = p;
 			else p = before;
 
-			float velocityNormal = UnityEngine.Vector3.Dot(v, normal);
+			float velocityNormal = Vector3.Dot(v, normal);
 			var velocityNormalComponent = velocityNormal * normal;
 			var tangent = v - velocityNormalComponent;
 			float bounce = CombineValue(probe.Bounciness, probe.BounceCombine,
@@ -672,16 +672,16 @@ namespace UltimatePrediction
 				// sliding never reverses. For example, a normal speed of -4, zero bounce and μ 0.6
 				// give an impulse of 2.4, so a tangent speed of 3 drops to 0.6.
 				float frictionImpulse = (requested <= staticFriction * normalImpulse ? staticFriction : friction) * normalImpulse;
-				float applied = UnityEngine.Mathf.Min(frictionImpulse, requested);
+				float applied = Mathf.Min(frictionImpulse, requested);
 				tangent -= tangent / tangentSpeed * applied;
 			}
 			v = tangent - bounce * velocityNormalComponent;
 			// The extra loss applies only to near-vertical walls with no rigidbody, where |n.y| <
 			// 0.2.
 			if (_basketball != null && hit.collider != null && hit.collider.attachedRigidbody == null
-				&& UnityEngine.Mathf.Abs(UnityEngine.Vector3.Dot(normal, UnityEngine.Vector3.up)) < 0.2f)
+				&& Mathf.Abs(Vector3.Dot(normal, Vector3.up)) < 0.2f)
 			{
-				v = new UnityEngine.Vector3(v.x * _basketballXzLoss, v.y - _basketballYFall, v.z * _basketballXzLoss);
+				v = new Vector3(v.x * _basketballXzLoss, v.y - _basketballYFall, v.z * _basketballXzLoss);
 			}
 			// Each resolved contact keeps 60% of the spin.
 			w *= 0.60f;
@@ -712,7 +712,7 @@ namespace UltimatePrediction
 			return false;
 		}
 
-		private static bool CanHold(UnityEngine.Vector3 n, float muSta)
+		private static bool CanHold(Vector3 n, float muSta)
 		{
 			// Normals with y at or below 0.02, such as walls and ceilings, never hold. Otherwise a
 			// slope holds while its tangent is at most μs, so μs 0.6 holds up to about 31 degrees.
@@ -721,29 +721,29 @@ namespace UltimatePrediction
 			return tangent <= muSta * n.y;
 		}
 
-		internal static float CombineValue(float a, UnityEngine.PhysicsMaterialCombine modeA, float b, UnityEngine.PhysicsMaterialCombine modeB)
+		internal static float CombineValue(float a, PhysicsMaterialCombine modeA, float b, PhysicsMaterialCombine modeB)
 		{
 			switch (HigherPriority(modeA, modeB))
 			{
-				case UnityEngine.PhysicsMaterialCombine.Minimum: return Mathf.Min(a, b);
-				case UnityEngine.PhysicsMaterialCombine.Multiply: return a * b;
-				case UnityEngine.PhysicsMaterialCombine.Maximum: return Mathf.Max(a, b);
+				case PhysicsMaterialCombine.Minimum: return Mathf.Min(a, b);
+				case PhysicsMaterialCombine.Multiply: return a * b;
+				case PhysicsMaterialCombine.Maximum: return Mathf.Max(a, b);
 				default: return (a + b) * 0.5f;
 			}
 		}
-		internal static UnityEngine.PhysicsMaterialCombine HigherPriority(UnityEngine.PhysicsMaterialCombine a, UnityEngine.PhysicsMaterialCombine b)
+		internal static PhysicsMaterialCombine HigherPriority(PhysicsMaterialCombine a, PhysicsMaterialCombine b)
 		{
 			// Priority runs Average < Minimum < Multiply < Maximum, and the higher mode decides.
 			// On a tie, a is kept, and the result is the same either way.
 			return Priority(a) < Priority(b) ? b : a;
 		}
-		private static int Priority(UnityEngine.PhysicsMaterialCombine m)
+		private static int Priority(PhysicsMaterialCombine m)
 		{
 			switch (m)
 			{
-				case UnityEngine.PhysicsMaterialCombine.Minimum: return 1;
-				case UnityEngine.PhysicsMaterialCombine.Multiply: return 2;
-				case UnityEngine.PhysicsMaterialCombine.Maximum: return 3;
+				case PhysicsMaterialCombine.Minimum: return 1;
+				case PhysicsMaterialCombine.Multiply: return 2;
+				case PhysicsMaterialCombine.Maximum: return 3;
 				default: return 0;
 			}
 		}
@@ -754,7 +754,7 @@ namespace UltimatePrediction
 			var cols = item.colliders;
 			// With no listed colliders, this falls back to all child colliders, including inactive
 			// ones. Disabled, trigger and inactive colliders are then skipped.
-			if (cols == null || cols.Length == 0) cols = item.GetComponentsInChildren<UnityEngine.Collider>(true);
+			if (cols == null || cols.Length == 0) cols = item.GetComponentsInChildren<Collider>(true);
 			if (cols == null) return false;
 			var root = item.transform;
 			for (int k = 0; k < cols.Length; k++)
@@ -767,56 +767,56 @@ namespace UltimatePrediction
 			return _probes.Count > 0;
 		}
 
-		private static ShapeProbe BuildProbe(UnityEngine.Collider c, UnityEngine.Transform root)
+		private static ShapeProbe BuildProbe(Collider c, Transform root)
 		{
-			var inv = UnityEngine.Quaternion.Inverse(root.rotation);
+			var inv = Quaternion.Inverse(root.rotation);
 			var probe = new ShapeProbe
 			{
 				Source = c,
-				LocalCenter = inv * (((UnityEngine.Component)c).transform.TransformPoint(CenterOf(c)) - root.position),
-				LocalRotation = inv * ((UnityEngine.Component)c).transform.rotation,
-				LocalPosePosition = inv * (((UnityEngine.Component)c).transform.position - root.position),
-				LocalPoseRotation = inv * ((UnityEngine.Component)c).transform.rotation,
+				LocalCenter = inv * (c.transform.TransformPoint(CenterOf(c)) - root.position),
+				LocalRotation = inv * c.transform.rotation,
+				LocalPosePosition = inv * (c.transform.position - root.position),
+				LocalPoseRotation = inv * c.transform.rotation,
 			};
-			var scale = ((UnityEngine.Component)c).transform.lossyScale;
-			var abs = new UnityEngine.Vector3(UnityEngine.Mathf.Abs(scale.x), UnityEngine.Mathf.Abs(scale.y), UnityEngine.Mathf.Abs(scale.z));
-			if (c is UnityEngine.SphereCollider sphere)
+			var scale = c.transform.lossyScale;
+			var abs = new Vector3(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z));
+			if (c is SphereCollider sphere)
 			{
 				probe.Shape = CastShape.Sphere;
 				// Non-uniform scale uses the largest axis, so the probe may be larger than the
 				// collider.
-				probe.Radius = sphere.radius * UnityEngine.Mathf.Max(abs.x, UnityEngine.Mathf.Max(abs.y, abs.z));
+				probe.Radius = sphere.radius * Mathf.Max(abs.x, Mathf.Max(abs.y, abs.z));
 			}
-			else if (c is UnityEngine.CapsuleCollider capsule)
+			else if (c is CapsuleCollider capsule)
 			{
 				probe.Shape = CastShape.Capsule;
 				probe.CapDirection = capsule.direction;
 				// The radius scales with the larger of the two axes across the capsule's
 				// direction. The height never drops below the diameter.
-				float side = capsule.direction == 0 ? UnityEngine.Mathf.Max(abs.y, abs.z) : capsule.direction == 2 ? UnityEngine.Mathf.Max(abs.x, abs.y) : UnityEngine.Mathf.Max(abs.x, abs.z);
+				float side = capsule.direction == 0 ? Mathf.Max(abs.y, abs.z) : capsule.direction == 2 ? Mathf.Max(abs.x, abs.y) : Mathf.Max(abs.x, abs.z);
 				probe.CapRadius = capsule.radius * side;
-				probe.CapHeight = UnityEngine.Mathf.Max(probe.CapRadius * 2f, capsule.height * abs[capsule.direction]);
+				probe.CapHeight = Mathf.Max(probe.CapRadius * 2f, capsule.height * abs[capsule.direction]);
 			}
-			else if (c is UnityEngine.BoxCollider box)
+			else if (c is BoxCollider box)
 			{
 				probe.Shape = CastShape.Box;
-				probe.BoxHalf = new UnityEngine.Vector3(UnityEngine.Mathf.Abs(box.size.x) * 0.5f * abs.x, UnityEngine.Mathf.Abs(box.size.y) * 0.5f * abs.y, UnityEngine.Mathf.Abs(box.size.z) * 0.5f * abs.z);
+				probe.BoxHalf = new Vector3(Mathf.Abs(box.size.x) * 0.5f * abs.x, Mathf.Abs(box.size.y) * 0.5f * abs.y, Mathf.Abs(box.size.z) * 0.5f * abs.z);
 			} else {
 				float rOther;
-				var center = UnityEngine.Vector3.zero;
-				UnityEngine.Vector3[] hull = null;
-				if (c is UnityEngine.MeshCollider meshEarly && meshEarly.sharedMesh != null)
+				var center = Vector3.zero;
+				Vector3[] hull = null;
+				if (c is MeshCollider meshEarly && meshEarly.sharedMesh != null)
 				{
 					var bounds = meshEarly.sharedMesh.bounds;
-					var scaled = UnityEngine.Vector3.Scale(bounds.extents, abs);
-					rOther = (UnityEngine.Mathf.Abs(scaled.x) + UnityEngine.Mathf.Abs(scaled.y) + UnityEngine.Mathf.Abs(scaled.z)) / 3f;
+					var scaled = Vector3.Scale(bounds.extents, abs);
+					rOther = (Mathf.Abs(scaled.x) + Mathf.Abs(scaled.y) + Mathf.Abs(scaled.z)) / 3f;
 					center = bounds.center;
 					hull = TryReadHull(meshEarly.sharedMesh, scale);
 				}
 				else
 				{
 					var b = c.bounds; var e = b.extents;
-					rOther = (UnityEngine.Mathf.Abs(e.x) + UnityEngine.Mathf.Abs(e.y) + UnityEngine.Mathf.Abs(e.z)) / 3f;
+					rOther = (Mathf.Abs(e.x) + Mathf.Abs(e.y) + Mathf.Abs(e.z)) / 3f;
 				}
 				if (hull != null && hull.Length > 0)
 				{
@@ -825,8 +825,8 @@ namespace UltimatePrediction
 				else
 				{
 					var le = GetLocalHalfExtents(c, abs);
-					float lmin = UnityEngine.Mathf.Min(le.x, UnityEngine.Mathf.Min(le.y, le.z));
-					float lmax = UnityEngine.Mathf.Max(le.x, UnityEngine.Mathf.Max(le.y, le.z));
+					float lmin = Mathf.Min(le.x, Mathf.Min(le.y, le.z));
+					float lmax = Mathf.Max(le.x, Mathf.Max(le.y, le.z));
 					// A flat shape, where the smallest extent is below 0.6 of the largest, becomes
 					// a box. Extents of 0.1, 0.5 and 0.5 give 0.2 and so use a box, while rounder
 					// shapes use a sphere of average extent clamped to 0.03..2.
@@ -834,17 +834,17 @@ namespace UltimatePrediction
 					else
 					{
 						probe.Shape = CastShape.Sphere;
-						probe.Radius = UnityEngine.Mathf.Clamp(rOther, SlidingThreshold, 2f);
+						probe.Radius = Mathf.Clamp(rOther, SlidingThreshold, 2f);
 					}
-					probe.LocalCenter = UnityEngine.Quaternion.Inverse(root.rotation) * (((UnityEngine.Component)c).transform.TransformPoint(center) - root.position);
+					probe.LocalCenter = Quaternion.Inverse(root.rotation) * (c.transform.TransformPoint(center) - root.position);
 				}
 			}
 			var material = c.attachedRigidbody != null ? c.material : c.sharedMaterial;
-			probe.ContactOffset = UnityEngine.Mathf.Max(0f, c.contactOffset);
+			probe.ContactOffset = Mathf.Max(0f, c.contactOffset);
 			if (material != null)
 			{
-				probe.Bounciness = UnityEngine.Mathf.Clamp01(material.bounciness);
-					probe.Friction = UnityEngine.Mathf.Max(0f, material.dynamicFriction);
+				probe.Bounciness = Mathf.Clamp01(material.bounciness);
+					probe.Friction = Mathf.Max(0f, material.dynamicFriction);
 					probe.StaticFriction = Mathf.Max(probe.Friction, Mathf.Max(0f, material.staticFriction));
 				probe.BounceCombine = material.bounceCombine;
 				probe.FrictionCombine = material.frictionCombine;
@@ -860,41 +860,41 @@ namespace UltimatePrediction
 		}
 
 		/// <summary>Collider 局部安全半范围。</summary>
-		private static UnityEngine.Vector3 GetLocalHalfExtents(UnityEngine.Collider c, UnityEngine.Vector3 abs)
+		private static Vector3 GetLocalHalfExtents(Collider c, Vector3 abs)
 		{
-			if (c is UnityEngine.MeshCollider mesh && mesh.sharedMesh != null)
-				return UnityEngine.Vector3.Scale(mesh.sharedMesh.bounds.extents, abs);
+			if (c is MeshCollider mesh && mesh.sharedMesh != null)
+				return Vector3.Scale(mesh.sharedMesh.bounds.extents, abs);
 			return c.bounds.extents;
 		}
 
-		private static UnityEngine.Vector3[] TryReadHull(UnityEngine.Mesh mesh, UnityEngine.Vector3 scale)
+		private static Vector3[] TryReadHull(Mesh mesh, Vector3 scale)
 		{
 			if (mesh == null || !mesh.isReadable) return null;
 			int id = mesh.GetInstanceID();
 			var key = (id, scale);
-			UnityEngine.Vector3[] scaled;
+			Vector3[] scaled;
 			if (_scaledHullCache.TryGetValue(key, out scaled)) return scaled;
 			var raw = ReadRawHull(mesh, id);
 			// A failed read is cached as null too, so the mesh is not read again.
 			if (raw == null) { _scaledHullCache[key] = null; return null; }
-			scaled = new UnityEngine.Vector3[raw.Length];
-			for (int i = 0; i < raw.Length; i++) scaled[i] = UnityEngine.Vector3.Scale(raw[i], scale);
+			scaled = new Vector3[raw.Length];
+			for (int i = 0; i < raw.Length; i++) scaled[i] = Vector3.Scale(raw[i], scale);
 			_scaledHullCache[key] = scaled;
 			return scaled;
 		}
 
 		private const int MaxHullPoints = 256;
-		private static UnityEngine.Vector3[] ReadRawHull(UnityEngine.Mesh mesh, int id)
+		private static Vector3[] ReadRawHull(Mesh mesh, int id)
 		{
-			UnityEngine.Vector3[] hull;
+			Vector3[] hull;
 			if (_rawHullCache.TryGetValue(id, out hull)) return hull;
-			UnityEngine.Vector3[] raw = null;
+			Vector3[] raw = null;
 			try { var v = mesh.vertices; if (v != null && v.Length > 0) raw = ReduceHull(v); } catch (Exception) { raw = null; }
 			_rawHullCache[id] = raw;
 			return raw;
 		}
 
-		private static UnityEngine.Vector3[] ReduceHull(UnityEngine.Vector3[] verts)
+		private static Vector3[] ReduceHull(Vector3[] verts)
 		{
 			// Above 256 vertices, the extreme vertex in each of 26 directions is kept, and the
 			// rest is filled by stride. With 1000 vertices and 20 extremes, the budget is 236 and
@@ -907,20 +907,20 @@ namespace UltimatePrediction
 					for (int az = -1; az <= 1; az++)
 					{
 						if (ax == 0 && ay == 0 && az == 0) continue;
-						var dir = new UnityEngine.Vector3(ax, ay, az);
+						var dir = new Vector3(ax, ay, az);
 						int best = -1; float bestD = float.MinValue;
 						for (int i = 0; i < verts.Length; i++)
 						{
-							float d = UnityEngine.Vector3.Dot(verts[i], dir);
+							float d = Vector3.Dot(verts[i], dir);
 							if (d > bestD) { bestD = d; best = i; }
 						}
 						if (best >= 0 && !present[best]) { present[best] = true; count++; }
 					}
-			int budget = UnityEngine.Mathf.Max(1, MaxHullPoints - count);
-			int stride = UnityEngine.Mathf.Max(1, (verts.Length - count) / budget);
+			int budget = Mathf.Max(1, MaxHullPoints - count);
+			int stride = Mathf.Max(1, (verts.Length - count) / budget);
 			for (int i = 0; i < verts.Length && count < MaxHullPoints; i += stride)
 				if (!present[i]) { present[i] = true; count++; }
-			var roughened = new UnityEngine.Vector3[count];
+			var roughened = new Vector3[count];
 			for (int i = 0, n = 0; i < verts.Length && n < count; i++)
 				if (present[i]) roughened[n++] = verts[i];
 			return roughened;
@@ -936,18 +936,18 @@ namespace UltimatePrediction
 			return cached;
 		}
 
-		private static UnityEngine.Vector3 CenterOf(UnityEngine.Collider c)
+		private static Vector3 CenterOf(Collider c)
 		{
 			switch (c)
 			{
-				case UnityEngine.SphereCollider sc: return sc.center;
-				case UnityEngine.CapsuleCollider cap: return cap.center;
-				case UnityEngine.BoxCollider bx: return bx.center;
-				default: return UnityEngine.Vector3.zero;
+				case SphereCollider sc: return sc.center;
+				case CapsuleCollider cap: return cap.center;
+				case BoxCollider bx: return bx.center;
+				default: return Vector3.zero;
 			}
 		}
 
-		private bool IsIgnored(UnityEngine.Collider col)
+		private bool IsIgnored(Collider col)
 		{
 			if (col == null) return true;
 			var tr = col.transform;
@@ -959,7 +959,7 @@ namespace UltimatePrediction
 		}
 
 		// 物体 rigidbody / 碰撞体自己的 include/exclude 层掩码。
-		private bool IsLayerExcluded(UnityEngine.Collider col)
+		private bool IsLayerExcluded(Collider col)
 		{
 			int layer = 1 << _itemLayer;
 			var rb = col.attachedRigidbody;
@@ -986,14 +986,14 @@ namespace UltimatePrediction
 			impact = default(SimImpact); return false;
 		}
 
-		internal bool TryFindBreakByVelocity(float breakTime, float breakVy, out UnityEngine.Vector3 point)
+		internal bool TryFindBreakByVelocity(float breakTime, float breakVy, out Vector3 point)
 		{
 			for (int i = 0; i < Times.Count; i++)
 			{
 				// Uses the previous sample's time, the same rule as the break check in Simulate.
 				if ((i > 0 ? Times[i - 1] : 0f) > breakTime && Velocities[i].y < breakVy) { point = Path[i]; return true; }
 			}
-			point = default(UnityEngine.Vector3); return false;
+			point = default(Vector3); return false;
 		}
 		internal bool TryFindImpactInWindow(float minTime, float maxTime, float minVelocity, out SimImpact impact)
 		{
