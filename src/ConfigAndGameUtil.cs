@@ -290,10 +290,10 @@ namespace UltimatePrediction
                 // can compare revisions and rebuild.
                 Cfg.Revision++;
                 // Re-read the timestamp after reloading.
-                DateTime landed2 = ReadTimestamp();
+                DateTime afterReload = ReadTimestamp();
                 // If the file's stamp moved while reloading, adopting it here stops that change
                 // from causing a second reload.
-                if (landed2 != DateTime.MinValue) { _lastWrite = landed2; }
+                if (afterReload != DateTime.MinValue) { _lastWrite = afterReload; }
                 UltimatePredictionPlugin.Log?.LogInfo("[UP] 检测到配置文件变化，已热重载。");
             }
             catch (Exception ex)

@@ -378,7 +378,7 @@ namespace UltimatePrediction
 				if ((refined - support).sqrMagnitude > 1e-08f)
 				{
 					n = Physics.RaycastNonAlloc(center + worldRot * refined + dir * 0.002f, dir, _castHits, castDist, _mask, QueryTriggerInteraction.Ignore);
-					if (PickBest(n, out var best2, out float d2) && d2 < bestD) { best = best2; support = refined; }
+					if (PickBest(n, out var bestRefined, out float dRefined) && dRefined < bestD) { best = bestRefined; support = refined; }
 				}
 			}
 			// Resolve reads this to place a hull probe, so it must run before the next sweep
@@ -666,13 +666,12 @@ namespace UltimatePrediction
 			float tangentSpeed = tangent.magnitude;
 			if (tangentSpeed > 1e-04f)
 			{
-				float requested = tangentSpeed;
 				// Static friction applies when the tangent speed is within its limit, and dynamic
 				// friction applies otherwise. The removal is capped at the tangent speed, so
 				// sliding never reverses. For example, a normal speed of -4, zero bounce and μ 0.6
 				// give an impulse of 2.4, so a tangent speed of 3 drops to 0.6.
-				float frictionImpulse = (requested <= staticFriction * normalImpulse ? staticFriction : friction) * normalImpulse;
-				float applied = Mathf.Min(frictionImpulse, requested);
+				float frictionImpulse = (tangentSpeed <= staticFriction * normalImpulse ? staticFriction : friction) * normalImpulse;
+				float applied = Mathf.Min(frictionImpulse, tangentSpeed);
 				tangent -= tangent / tangentSpeed * applied;
 			}
 			v = tangent - bounce * velocityNormalComponent;
@@ -712,13 +711,13 @@ namespace UltimatePrediction
 			return false;
 		}
 
-		private static bool CanHold(Vector3 n, float muSta)
+		private static bool CanHold(Vector3 n, float staticFriction)
 		{
 			// Normals with y at or below 0.02, such as walls and ceilings, never hold. Otherwise a
 			// slope holds while its tangent is at most μs, so μs 0.6 holds up to about 31 degrees.
-			if (n.y <= ClearanceMax) return false;
+			if (n.y <= 0.02f) return false;
 			float tangent = Mathf.Sqrt(Mathf.Max(0f, 1f - n.y * n.y));
-			return tangent <= muSta * n.y;
+			return tangent <= staticFriction * n.y;
 		}
 
 		internal static float CombineValue(float a, PhysicsMaterialCombine modeA, float b, PhysicsMaterialCombine modeB)
@@ -805,13 +804,13 @@ namespace UltimatePrediction
 				float rOther;
 				var center = Vector3.zero;
 				Vector3[] hull = null;
-				if (c is MeshCollider meshEarly && meshEarly.sharedMesh != null)
+				if (c is MeshCollider mesh && mesh.sharedMesh != null)
 				{
-					var bounds = meshEarly.sharedMesh.bounds;
+					var bounds = mesh.sharedMesh.bounds;
 					var scaled = Vector3.Scale(bounds.extents, abs);
 					rOther = (Mathf.Abs(scaled.x) + Mathf.Abs(scaled.y) + Mathf.Abs(scaled.z)) / 3f;
 					center = bounds.center;
-					hull = TryReadHull(meshEarly.sharedMesh, scale);
+					hull = TryReadHull(mesh.sharedMesh, scale);
 				}
 				else
 				{
@@ -834,7 +833,7 @@ namespace UltimatePrediction
 					else
 					{
 						probe.Shape = CastShape.Sphere;
-						probe.Radius = Mathf.Clamp(rOther, SlidingThreshold, 2f);
+						probe.Radius = Mathf.Clamp(rOther, 0.03f, 2f);
 					}
 					probe.LocalCenter = Quaternion.Inverse(root.rotation) * (c.transform.TransformPoint(center) - root.position);
 				}
@@ -920,10 +919,10 @@ namespace UltimatePrediction
 			int stride = Mathf.Max(1, (verts.Length - count) / budget);
 			for (int i = 0; i < verts.Length && count < MaxHullPoints; i += stride)
 				if (!present[i]) { present[i] = true; count++; }
-			var roughened = new Vector3[count];
+			var reduced = new Vector3[count];
 			for (int i = 0, n = 0; i < verts.Length && n < count; i++)
-				if (present[i]) roughened[n++] = verts[i];
-			return roughened;
+				if (present[i]) reduced[n++] = verts[i];
+			return reduced;
 		}
 
 		private static int MaskForLayer(int layer)

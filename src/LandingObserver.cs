@@ -290,7 +290,7 @@ namespace UltimatePrediction
         {
             // Everything here, including the isolated layer, is read only on the first call.
             if (_viewMaskCache != -2) return _viewMaskCache;
-            int mask = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
+            int mask = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
             int defaultLayer = LayerMask.NameToLayer("Default");
             if (defaultLayer >= 0) mask |= 1 << defaultLayer;
             int characterLayer = LayerMask.NameToLayer("Character");

@@ -9,7 +9,7 @@ namespace UltimatePrediction
     internal sealed class MarkerView
     {
         private GameObject _go;
-        private Transform _ringGo;
+        private Transform _ringTransform;
         private LineRenderer _ring;
         private LineRenderer _beam;
         private Material _mat;
@@ -41,7 +41,7 @@ namespace UltimatePrediction
                 RingWidth, PreviewAssets.CameraDistance(position));
             // Lift is at least 0.03, or 0.6 of the distance-scaled width, so a thicker ring stays
             // above the surface. A width of 0.1 gives 0.06.
-            if (_ringGo != null) _ringGo.localPosition = new Vector3(
+            if (_ringTransform != null) _ringTransform.localPosition = new Vector3(
                 0f, Mathf.Max(SurfaceLift, distanceWidth * 0.6f), 0f);
             // The beam end point is rewritten only when the length changes by more than 0.0001.
             if (Mathf.Abs(beamLength - _beamLength) > 0.0001f)
@@ -73,8 +73,8 @@ namespace UltimatePrediction
             // pi per second, so speed 1 gives a 2-second cycle and scales between 0.88 and 1.12.
             float speed = Cfg.PulseSpeed != null ? Mathf.Max(0f, Cfg.PulseSpeed.Value) : 0f;
             _phase += dt * speed * Mathf.PI;
-            if (_ringGo != null)
-                _ringGo.localScale = Vector3.one * (1f + 0.12f * Mathf.Sin(_phase));
+            if (_ringTransform != null)
+                _ringTransform.localScale = Vector3.one * (1f + 0.12f * Mathf.Sin(_phase));
         }
 
         internal void Dispose()
@@ -85,7 +85,7 @@ namespace UltimatePrediction
                 // first. The own material is destroyed separately below.
                 PreviewClone.Destroy(_go);
                 _go = null;
-                _ringGo = null;
+                _ringTransform = null;
                 _ring = null;
                 _beam = null;
             }
@@ -106,7 +106,7 @@ namespace UltimatePrediction
 
             GameObject ringObj = new GameObject("Ring");
             ringObj.transform.SetParent(_go.transform, false);
-            _ringGo = ringObj.transform;
+            _ringTransform = ringObj.transform;
             _ring = ringObj.AddComponent<LineRenderer>();
             Setup(_ring);
             Vector3[] circle = PreviewAssets.CirclePoints(48);

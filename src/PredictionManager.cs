@@ -65,7 +65,7 @@ namespace UltimatePrediction
             if (aim == null) { _spawnRayReady = false; return; }
             _spawnRayDirection = aim.forward;
             _spawnRayOrigin = ray.rayOrigin != null ? ray.rayOrigin.position : aim.position;
-            _spawnRayHit = Physics.Raycast(_spawnRayOrigin, _spawnRayDirection, out RaycastHit hit, ray.maxDistance, (int)ray.hitLayerMask, ray.queryTriggerInteraction);
+            _spawnRayHit = Physics.Raycast(_spawnRayOrigin, _spawnRayDirection, out RaycastHit hit, ray.maxDistance, ray.hitLayerMask, ray.queryTriggerInteraction);
             if (_spawnRayHit) { _spawnRayPoint = hit.point; _spawnRayNormal = hit.normal; }
             _spawnRayReady = true;
         }
@@ -499,7 +499,7 @@ namespace UltimatePrediction
             // The sphere cast starts half its radius ahead of the camera and never reaches past
             // the first blocker. Only targets in front of whatever the ray stopped on are
             // considered.
-            int n = Physics.SphereCastNonAlloc(origin + dir * (area * 0.5f), area, dir, _friendHitBuffer, castLen, (int)HelperFunctions.GetMask(HelperFunctions.LayerType.AllPhysical), QueryTriggerInteraction.Collide);
+            int n = Physics.SphereCastNonAlloc(origin + dir * (area * 0.5f), area, dir, _friendHitBuffer, castLen, HelperFunctions.GetMask(HelperFunctions.LayerType.AllPhysical), QueryTriggerInteraction.Collide);
             // A target counts only with clear terrain line of sight from the camera to the hit
             // point.
             for (int i = 0; i < n; i++) { RaycastHit h = _friendHitBuffer[i]; if (h.collider == null || PrecisionProbe.IsProbeCollider(h.collider) || !IsFeedableTarget(h.collider, self)) continue; if (HelperFunctions.LineCheck(origin, h.point, HelperFunctions.LayerType.TerrainMap, 0f, QueryTriggerInteraction.Collide).collider != null) continue; return true; }
@@ -570,7 +570,7 @@ namespace UltimatePrediction
         private bool TryGetChainTarget(float maxLength, out RaycastHit hit)
         {
             hit = default(RaycastHit); Transform aim = GetCameraTransform(); if (aim == null) return false;
-            if (!Physics.Raycast(aim.position, aim.forward, out hit, maxLength, (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap), QueryTriggerInteraction.UseGlobal)) return false;
+            if (!Physics.Raycast(aim.position, aim.forward, out hit, maxLength, HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap), QueryTriggerInteraction.UseGlobal)) return false;
             // Only aim points between about 44° below and 30° above the horizontal are accepted
             // (dot from -0.7 to 0.5). Steeper upward or downward targets return false.
             float dot = Vector3.Dot(Vector3.up, (hit.point - aim.position).normalized);
@@ -585,7 +585,7 @@ namespace UltimatePrediction
             // The default start is 0.2 m below the camera. If ground lies within 4 m below a point
             // 1 m ahead, the start becomes 1.5 m above that ground.
             Vector3 from = aim.position - Vector3.up * 0.2f;
-            if (Physics.Raycast(aim.position + aim.forward, Vector3.down, out RaycastHit ground, 4f, (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap), QueryTriggerInteraction.UseGlobal))
+            if (Physics.Raycast(aim.position + aim.forward, Vector3.down, out RaycastHit ground, 4f, HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap), QueryTriggerInteraction.UseGlobal))
                 from = ground.point + Vector3.up * 1.5f;
             return from;
         }
@@ -641,20 +641,20 @@ namespace UltimatePrediction
                 Action_RaycastDart dart = _info.RaycastDart;
                 origin = dart.spawnTransform != null ? dart.spawnTransform.position : aim.position;
                 float maxDistance = dart.maxDistance; float endDist = maxDistance;
-                Vector3 endPoint2 = origin + direction * maxDistance;
+                Vector3 terrainEnd = origin + direction * maxDistance;
                 // A terrain hit limits the dart's reach. The character sweep below only looks up
                 // to that distance, so players behind walls are ignored.
-                if (Physics.Raycast(origin, direction, out RaycastHit terHit, maxDistance, (int)HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore)) { endPoint2 = terHit.point; previewNormal = terHit.normal; endDist = terHit.distance; }
-                endPoint = endPoint2; endPointObj = endPoint;
-                int hitCount2 = Physics.SphereCastNonAlloc(origin, dart.dartCollisionSize, direction, DartHitBuffer, endDist, CharacterMask, QueryTriggerInteraction.Ignore);
+                if (Physics.Raycast(origin, direction, out RaycastHit terHit, maxDistance, HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore)) { terrainEnd = terHit.point; previewNormal = terHit.normal; endDist = terHit.distance; }
+                endPoint = terrainEnd; endPointObj = endPoint;
+                int dartHitCount = Physics.SphereCastNonAlloc(origin, dart.dartCollisionSize, direction, DartHitBuffer, endDist, CharacterMask, QueryTriggerInteraction.Ignore);
                 float closest = float.MaxValue; bool hitAny = false;
-                for (int i = 0; i < hitCount2; i++)
+                for (int i = 0; i < dartHitCount; i++)
                 {
                     Character character = DartHitBuffer[i].collider != null ? DartHitBuffer[i].collider.GetComponentInParent<Character>() : null;
                     // The nearest character other than the thrower wins the end point.
                     if (character != null && character != ch && DartHitBuffer[i].distance < closest) { closest = DartHitBuffer[i].distance; endPoint = DartHitBuffer[i].point; previewNormal = DartHitBuffer[i].normal; hitAny = true; }
                 }
-                if (!hitAny) endPoint = endPoint2;
+                if (!hitAny) endPoint = terrainEnd;
                 endPointObj = endPoint;
             }
             Color accent = Boost(AccentColor(_info.Kind)); accent.a = Mathf.Clamp(Cfg.PreviewTransparency.Value, 0.1f, 1f);
@@ -669,8 +669,8 @@ namespace UltimatePrediction
                     _ghostView.SetRenderersVisible(Cfg.ShowResultGhost.Value);
                     if (Cfg.ShowColliderBox.Value && _ghostView.TryGetLocalBounds(out Bounds cb))
                     {
-                        Vector3 sc2 = clone.transform.lossyScale;
-                        _box.Show(endPoint + Vector3.Scale(cb.center, sc2), Vector3.Scale(cb.size, sc2), Quaternion.identity, ApplyAlpha(Palette.Of(Cfg.ColliderBoxColor.Value)));
+                        Vector3 sc = clone.transform.lossyScale;
+                        _box.Show(endPoint + Vector3.Scale(cb.center, sc), Vector3.Scale(cb.size, sc), Quaternion.identity, ApplyAlpha(Palette.Of(Cfg.ColliderBoxColor.Value)));
                     }
                     else _box.Hide();
                 }
@@ -729,8 +729,8 @@ namespace UltimatePrediction
             _vine.Show(_info.BeanVinePrefab, point, rotation, length, Mathf.Clamp(Cfg.PreviewTransparency.Value, 0.05f, 1f), baseColor);
             if (Cfg.ShowColliderBox.Value && _vine.TryGetBounds(out Bounds vb) && _vine.Clone != null)
             {
-                Vector3 sc2 = _vine.Clone.transform.lossyScale;
-                _box.Show(point + rotation * Vector3.Scale(vb.center, sc2), Vector3.Scale(vb.size, sc2), rotation, ApplyAlpha(Palette.Of(Cfg.ColliderBoxColor.Value)));
+                Vector3 sc = _vine.Clone.transform.lossyScale;
+                _box.Show(point + rotation * Vector3.Scale(vb.center, sc), Vector3.Scale(vb.size, sc), rotation, ApplyAlpha(Palette.Of(Cfg.ColliderBoxColor.Value)));
             }
             else _box.Hide();
         }
@@ -820,7 +820,7 @@ namespace UltimatePrediction
 
         private static float GetExplosionRadius(GameObject prefab)
         {
-            float range = ItemClassifier.GetEffectRadius(prefab, out _), r = range >= 0.01f ? range : RadiusFallback(prefab, 5f); return r;
+            float range = ItemClassifier.GetEffectRadius(prefab, out _); return range >= 0.01f ? range : RadiusFallback(prefab, 5f);
         }
         /// <summary>
         /// Each prefab instance is warned about once; later calls return the fallback silently.
@@ -859,7 +859,7 @@ namespace UltimatePrediction
             const float maxCameraDistance = 3f; return (aim.position - ch.Center).sqrMagnitude <= maxCameraDistance * maxCameraDistance;
         }
 
-        private bool TryGetAimHit(float maxLength, out RaycastHit hit) { hit = default(RaycastHit); Transform aim = GetCameraTransform(); if (aim == null) return false; return Physics.Raycast(aim.position, aim.forward, out hit, maxLength, (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap), QueryTriggerInteraction.UseGlobal); }
+        private bool TryGetAimHit(float maxLength, out RaycastHit hit) { hit = default(RaycastHit); Transform aim = GetCameraTransform(); if (aim == null) return false; return Physics.Raycast(aim.position, aim.forward, out hit, maxLength, HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap), QueryTriggerInteraction.UseGlobal); }
 
         private void ClearAnalytic() { _trajectory.Hide(); HideMarker(); _radius.Hide(); _box.Hide(); _ghostView.Hide(); _vine.Hide(); SetOverlay(false, Vector3.zero, 0f, Color.white); }
         private void StopRope() { if (_rope != null) { _rope.Destroy(); _rope = null; } }

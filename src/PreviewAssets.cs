@@ -216,14 +216,14 @@ internal static class PreviewAssets
         // Below 0.01 units the pixel clamp would shrink toward zero, so the base width is returned
         // unchanged.
         if (cam == null || distance <= 0.01f) return baseWidth;
-        // Despite the name this is pixels per world unit at distance 1: for a 1080-pixel screen
+        // Pixels per world unit at distance 1: for a 1080-pixel screen
         // and 60° FOV, 1080 / (2·tan 30°) ≈ 935.
-        float worldUnitsPerPixel = Screen.height / (2f * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad));
-        if (worldUnitsPerPixel < 1f) return baseWidth;
+        float pixelsPerWorldUnit = Screen.height / (2f * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad));
+        if (pixelsPerWorldUnit < 1f) return baseWidth;
         // Example: at distance 20 with the 935 figure, width is clamped to roughly 0.032..0.257
         // world units (1.5..12 pixels).
-        return Mathf.Clamp(baseWidth, MinLinePixels * distance / worldUnitsPerPixel,
-            MaxLinePixels * distance / worldUnitsPerPixel);
+        return Mathf.Clamp(baseWidth, MinLinePixels * distance / pixelsPerWorldUnit,
+            MaxLinePixels * distance / pixelsPerWorldUnit);
     }
 
     /// <summary>Scales a color's saturation and value by <paramref name="boost"/>, keeping its alpha.</summary>
