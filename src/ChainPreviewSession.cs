@@ -23,7 +23,7 @@ internal sealed class ChainPreviewSession
         ChainPreviewSession session = new();
         // Alpha is clamped to 0.05..1 so the ghost never becomes fully invisible.
         session.Root = PreviewClone.Create(shooter.vinePrefab,
-            Mathf.Clamp(Cfg.PreviewTransparency.Value, 0.05f, 1f),
+            Mathf.Clamp(Cfg.PreviewOpacity.Value, 0.05f, 1f),
             Palette.Of(Cfg.ChainPreviewColor.Value),
             true,
             "JungleVine");

@@ -39,7 +39,7 @@ namespace UltimatePrediction
     {
         // 1. General
         internal static ConfigEntry<bool> Enabled;
-        internal static ConfigEntry<float> PreviewTransparency;
+        internal static ConfigEntry<float> PreviewOpacity;
         internal static ConfigEntry<bool> HideHeldItem;
 
         // 2. Visuals
@@ -74,7 +74,7 @@ namespace UltimatePrediction
         internal static ConfigEntry<bool> EnableGenericThrowables;
 
         // 4. Rope and Chain
-        internal static ConfigEntry<float> RopePreviewTransparency;
+        internal static ConfigEntry<float> RopePreviewOpacity;
         internal static ConfigEntry<PreviewColor> ChainPreviewColor;
 
         // 5. Advanced
@@ -103,7 +103,7 @@ namespace UltimatePrediction
             // ===== 1. General =====
             Enabled = config.Bind("1 - General", "Enabled", true,
                 "Master switch. When off, nothing is predicted or drawn.");
-            PreviewTransparency = config.Bind("1 - General", "Preview opacity", 0.72f,
+            PreviewOpacity = config.Bind("1 - General", "Preview opacity", 0.72f,
                 new ConfigDescription("Opacity of the trajectory, landing marker, collider box, result ghost, effect radius and vine preview.",
                     new AcceptableValueRange<float>(0.05f, 1f)));
             HideHeldItem = config.Bind("1 - General", "Hide held item", false,
@@ -153,7 +153,7 @@ namespace UltimatePrediction
                 "effect such as breaking or sticking, or simply settles where it lands.");
 
             // ===== 4. Rope and Chain =====
-            RopePreviewTransparency = config.Bind("4 - Rope and Chain", "Rope preview opacity", 0.9f,
+            RopePreviewOpacity = config.Bind("4 - Rope and Chain", "Rope preview opacity", 0.9f,
                 new ConfigDescription("Opacity of the rope preview.", new AcceptableValueRange<float>(0.2f, 1f)));
             ChainPreviewColor = config.Bind("4 - Rope and Chain", "Chain preview color", PreviewColor.White, "Color of the chain preview.");
 

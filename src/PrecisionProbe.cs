@@ -439,7 +439,7 @@ internal sealed class PrecisionProbe
         clone.transform.localScale = item.transform.lossyScale;
         rig.excludeLayers = 0;
         rig.includeLayers = 0;
-        PreviewAssets.ApplyTransparency(clone, Mathf.Clamp(Cfg.PreviewTransparency.Value, 0.05f, 1f), null, false);
+        PreviewAssets.ApplyTransparency(clone, Mathf.Clamp(Cfg.PreviewOpacity.Value, 0.05f, 1f), null, false);
         // The clone stays inactive until Start places it.
         clone.SetActive(false);
         PrecisionCollisionRecorder recorder = rig.gameObject.GetComponent<PrecisionCollisionRecorder>();

@@ -229,7 +229,7 @@ namespace UltimatePrediction
         {
             // A destroyed item has no landing, so only the flight path is drawn.
             if (_sim.Destroyed) { HideResult(); ShowTrajectory(_sim.Path, Boost(AccentColor(_info.Kind))); return; }
-            Color accent = Boost(AccentColor(_info.Kind)); accent.a = Mathf.Clamp(Cfg.PreviewTransparency.Value, 0.1f, 1f);
+            Color accent = Boost(AccentColor(_info.Kind)); accent.a = Mathf.Clamp(Cfg.PreviewOpacity.Value, 0.1f, 1f);
             _vine.Hide(); ShowTrajectory(_sim.Path, accent);
             switch (_info.Kind)
             {
@@ -657,12 +657,12 @@ namespace UltimatePrediction
                 if (!hitAny) endPoint = terrainEnd;
                 endPointObj = endPoint;
             }
-            Color accent = Boost(AccentColor(_info.Kind)); accent.a = Mathf.Clamp(Cfg.PreviewTransparency.Value, 0.1f, 1f);
+            Color accent = Boost(AccentColor(_info.Kind)); accent.a = Mathf.Clamp(Cfg.PreviewOpacity.Value, 0.1f, 1f);
             _lineBuffer.Clear(); _lineBuffer.Add(origin); _lineBuffer.Add(endPointObj);
             ShowTrajectory(_lineBuffer, accent); ShowMarker(endPointObj, previewNormal); _radius.Hide(); SetOverlay(false, Vector3.zero, 0f, Color.white);
             if (resultPrefab != null)
             {
-                _ghostView.Show(resultPrefab, endPoint, Quaternion.identity, Mathf.Clamp(Cfg.PreviewTransparency.Value, 0.05f, 1f), accent);
+                _ghostView.Show(resultPrefab, endPoint, Quaternion.identity, Mathf.Clamp(Cfg.PreviewOpacity.Value, 0.05f, 1f), accent);
                 GameObject clone = _ghostView.Clone;
                 if (clone != null)
                 {
@@ -697,7 +697,7 @@ namespace UltimatePrediction
             if (wantRadius) SetOverlay(true, op, radius, radiusColor); else SetOverlay(false, Vector3.zero, 0f, Color.white);
             if (resultPrefab != null)
             {
-                _ghostView.Show(resultPrefab, op, rotation, Mathf.Clamp(Cfg.PreviewTransparency.Value, 0.05f, 1f), accent);
+                _ghostView.Show(resultPrefab, op, rotation, Mathf.Clamp(Cfg.PreviewOpacity.Value, 0.05f, 1f), accent);
                 GameObject clone = _ghostView.Clone;
                 if (clone != null)
                 {
@@ -725,8 +725,8 @@ namespace UltimatePrediction
         {
             _ghostView.Hide(); _radius.Hide(); SetOverlay(false, Vector3.zero, 0f, Color.white);
             ShowMarker(surfacePoint, normal);
-            Color baseColor = walkable ? WalkableColor : NonWalkableColor; baseColor.a = Mathf.Clamp(Cfg.PreviewTransparency.Value, 0.05f, 1f);
-            _vine.Show(_info.BeanVinePrefab, point, rotation, length, Mathf.Clamp(Cfg.PreviewTransparency.Value, 0.05f, 1f), baseColor);
+            Color baseColor = walkable ? WalkableColor : NonWalkableColor; baseColor.a = Mathf.Clamp(Cfg.PreviewOpacity.Value, 0.05f, 1f);
+            _vine.Show(_info.BeanVinePrefab, point, rotation, length, Mathf.Clamp(Cfg.PreviewOpacity.Value, 0.05f, 1f), baseColor);
             if (Cfg.ShowColliderBox.Value && _vine.TryGetBounds(out Bounds vb) && _vine.Clone != null)
             {
                 Vector3 sc = _vine.Clone.transform.lossyScale;
@@ -735,7 +735,7 @@ namespace UltimatePrediction
             else _box.Hide();
         }
 
-        private static Color ApplyAlpha(Color c) { c = Boost(c); c.a = Mathf.Clamp(Cfg.PreviewTransparency.Value, 0.1f, 1f); return c; }
+        private static Color ApplyAlpha(Color c) { c = Boost(c); c.a = Mathf.Clamp(Cfg.PreviewOpacity.Value, 0.1f, 1f); return c; }
         private static Color Boost(Color c) { return PreviewAssets.Boost(c, Cfg.ColorBoost != null ? Cfg.ColorBoost.Value : 1f); }
 
         private bool LogDiagReady() { return Cfg.DebugLog != null && Cfg.DebugLog.Value && UltimatePredictionPlugin.Log != null && Time.unscaledTime >= _diagNextTime; }

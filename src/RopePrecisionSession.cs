@@ -83,7 +83,7 @@ namespace UltimatePrediction
                 s._segmentLayer = PreviewAssets.IsolatedLayer;
                 s._worldMask = StaticWorldMask(s._segmentLayer);
                 GameUtil.SetLayerRecursively(s.AnchorRoot, s._segmentLayer);
-                float alpha = Mathf.Clamp(Cfg.RopePreviewTransparency.Value, 0.2f, 1f);
+                float alpha = Mathf.Clamp(Cfg.RopePreviewOpacity.Value, 0.2f, 1f);
                 PreviewAssets.ApplyTransparency(s.AnchorRoot, alpha, null, false);
                 return s;
             }
@@ -222,7 +222,7 @@ namespace UltimatePrediction
                 // sense.
                 Rope.attachmenState = Rope.ATTACHMENT.None;
 
-                float alpha = Mathf.Clamp(Cfg.RopePreviewTransparency.Value, 0.2f, 1f);
+                float alpha = Mathf.Clamp(Cfg.RopePreviewOpacity.Value, 0.2f, 1f);
                 var viz = RopeRoot.GetComponentInChildren<RopeBoneVisualizer>(true);
                 if (viz != null)
                 {
