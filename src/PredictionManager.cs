@@ -139,10 +139,10 @@ namespace UltimatePrediction
             _precision.Stop();
             if (!charging) { ClearAnalytic(); return; }
             float charge = items != null ? items.throwChargeLevel : 0f, min = items != null ? items.minThrowForce : 0f, max = items != null ? items.maxThrowForce : 0f;
-            float force0 = charge > 0f ? min + (max - min) * charge : 0f;
+            float chargeForce = charge > 0f ? min + (max - min) * charge : 0f;
             Vector3 look = GameUtil.LookDirection(ch.data.lookValues);
-            Vector3 velocity = GameUtil.ComputeThrowVelocity(item, look, force0);
-            Vector3 angular = GameUtil.ComputeThrowAngularVelocity(item, look, force0);
+            Vector3 velocity = GameUtil.ComputeThrowVelocity(item, look, chargeForce);
+            Vector3 angular = GameUtil.ComputeThrowAngularVelocity(item, look, chargeForce);
             RunAnalytic(ch, item, item.transform.rotation, velocity, angular);
         }
 
