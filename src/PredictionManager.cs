@@ -327,7 +327,7 @@ namespace UltimatePrediction
 
         private void ShowWarpAnalytic(Color accent)
         {
-            Peak.WarpOnThrow warp = _info.Warp;
+            WarpOnThrow warp = _info.Warp;
             if (warp == null) { ClearAnalytic(); return; }
             if (_sim.TryFindImpactInWindow(warp.minTime, warp.maxTime, warp.minVelocity, out SimImpact hit))
             {
